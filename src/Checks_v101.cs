@@ -1,0 +1,25 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Management;
+using System.Security.Principal;
+using System.Web.Script.Serialization;
+using System.Windows.Forms;
+using Microsoft.Win32;
+
+namespace Vallalin {
+ public class HealthCheck { public int Level; public string Title=""; public string Detail=""; public string Fix=""; }
+ public class HealthReport {
+  public bool UpdateBases;
+  /// <summary>
+  /// True when any check above level 0 asks for this fix.
+  /// </summary>
+  public bool Need(string fix){ foreach(HealthCheck c in Checks) if(c.Level>0 && c.Fix==fix) return true; return false; }
+  /// <summary>
+  /// With no checks this is 0.
+  /// </summary>
+  public int Worst { get{ int m=0; foreach(HealthCheck c in Checks) m=Math.Max(m,c.Level); return m; } }
+  public List<HealthCheck> Checks=new List<HealthCheck>();
+  public string OtherAv="";
+ }
+}
