@@ -8,6 +8,7 @@ using System.Windows.Forms;
 using Microsoft.Win32;
 
 namespace Vallalin {
+ public static class HealthLevel { public const int OK=0, Warn=1, Error=2; }
  public class HealthCheck { public int Level; public string Title=""; public string Detail=""; public string Fix=""; }
  public class HealthReport {
   public bool UpdateBases;

@@ -16,6 +16,8 @@ namespace Vallalin
         static string Env(Environment.SpecialFolder f) { return Environment.GetFolderPath(f); }
         static string LocalApp { get { return Env(Environment.SpecialFolder.LocalApplicationData); } }
         static string Win { get { return Env(Environment.SpecialFolder.Windows); } }
+        // Where the system gives no Windows folder (Mono), its drive is the current folder.
+        static string WinRoot { get { return Win == "" ? "" : Path.GetPathRoot(Win); } }
         static string ProgData { get { return Env(Environment.SpecialFolder.CommonApplicationData); } }
 
         /// <summary>
@@ -103,7 +105,7 @@ namespace Vallalin
             wer.Masks.Add(Win + "|MEMORY.DMP");
             list.Add(wer);
 
-            var winold = Path.Combine(Path.GetPathRoot(Win), "Windows.old");
+            var winold = Path.Combine(WinRoot, "Windows.old");
             if (Directory.Exists(winold))
                 list.Add(new CleanCategory
                 {
@@ -312,7 +314,7 @@ namespace Vallalin
             {
                 long size = 0;
                 int n = 0;
-                foreach (var f in Walk(Path.Combine(Path.GetPathRoot(Win), "Windows.old")))
+                foreach (var f in Walk(Path.Combine(WinRoot, "Windows.old")))
                 {
                     size += f.Length;
                     n++;
@@ -431,7 +433,7 @@ namespace Vallalin
         /// кольцевые ссылки, которые мешают обычному удалению.</summary>
         static void CleanWindowsOld(CleanResult r)
         {
-            var dir = Path.Combine(Path.GetPathRoot(Win), "Windows.old");
+            var dir = Path.Combine(WinRoot, "Windows.old");
             long before = 0;
             // cleanmgr reports no totals, so the freed amount is the tree size before minus the
             // size after.

@@ -157,6 +157,8 @@ namespace Vallalin
     }
     internal class Banner : Painted
     {
+        /// <summary>States: 0 ok, Warn, 2 error, 3 neutral.</summary>
+        public const int Warn = 1;
         private int state;
         private string title = "";
         private string sub = "";

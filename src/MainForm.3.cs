@@ -10,52 +10,6 @@ namespace Vallalin
 {
     public partial class MainForm : Form
     {
-        readonly Settings cfg;
-
-        // ── Проверка файла в VirusTotal ──────────────────────────────────────
-        InfoList vtInfo;
-        FlatButton vtOpen, vtCopy, vtPick, vtUpload, vtKeySave, vtKeyHelp, vtKeyChange;
-        System.Windows.Forms.Label vtMsg, vtKeyState;
-        System.Windows.Forms.TextBox vtKeyBox;
-        System.Windows.Forms.FlowLayoutPanel vtKeyEdit, vtKeyDone;
-        Banner vtBanner;
-        Card vtListCard;
-        System.Windows.Forms.ListView vtList;
-        string vtHash;
-        bool vtBusy;
-
-        // ── Очистка диска ────────────────────────────────────────────────────
-        List<CleanCategory> cleanCats;
-        readonly Dictionary<string, ToggleSwitch> cleanToggles = new Dictionary<string, ToggleSwitch>();
-        FlatButton cleanAnalyze, cleanRun;
-        System.Windows.Forms.Label cleanMsg;
-        Banner cleanBanner;
-        bool cleanBusy, cleanAnalyzed;
-
-        // ── Песочница и изоляция ────────────────────────────────────────────
-        Banner sbxBanner;
-        System.Windows.Forms.FlowLayoutPanel sbxTools;
-        FlatButton sbxInstall, sbxRunSel;
-        FlatButton sbxHideBtn;
-        System.Windows.Forms.Label sbxMsg;
-        Card sbxListCard;
-        System.Windows.Forms.ListView sbxList;
-        /// <summary>
-        /// `sbxBusy` allows one sandbox operation at a time. `sbxLoading` marks changes made in
-        /// code so the switch handlers ignore them.
-        /// </summary>
-        bool sbxBusy, sbxLoading;
-        SettingsCard sbxCard;
-        SettingRow sbxHideRow;
-        ToggleSwitch sbxBorder, sbxMotw;
-        ColorPicker sbxColor;
-        SettingRow sbxColorRow;
-        SandboxBorder sbxBorderWin;
-
-        SettingRow rSbx;
-        FlatButton sbxRowBtn;
-        SbieRelease pendingSbie;
-
         void RunClean()
         {
             // Cleaning needs a finished analysis and no run in progress.

@@ -214,8 +214,9 @@ namespace Vallalin
 
         private void RunDecision(Decision c, string threat, string waitKey, string path)
         {
-            // Delete and Keep need no restore, so the quarantine page is not opened.
-            if (c == Decision.Delete || c == Decision.Keep) return;
+            // Keep, and a window closed without a choice (None), need no restore: the file stays
+            // in quarantine, so the quarantine page is not opened.
+            if (c == Decision.None || c == Decision.Keep) return;
             ShowMain();
             ShowPage("quarantine");
             qMsg.Text = (Defender.IsAdmin ? "" : "Подтвердите запрос Windows. ") + (waitKey != null ? "Жду, пока файл обезвредится, и восстановлю его…" : "Восстанавливаю…");
