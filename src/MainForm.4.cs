@@ -241,10 +241,10 @@ namespace Vallalin
                             return;
                         }
                         FillQuarantine(items, null, false);
-                        qMsg.Text = (c == Decision.Restore ? "Восстановлено: " : "Восстановлено и добавлено в исключения: ") + threat;
+                        qMsg.Text = (exclude == null ? "Восстановлено: " : "Восстановлено и добавлено в исключения: ") + threat;
                         // The file was added to exclusions, so the exclusions list must be
                         // reloaded next time it is shown.
-                        if (c == Decision.RestoreExclude) xLoaded = false;
+                        if (exclude != null) xLoaded = false;
                         if (current == "journal") LoadJournal();
                     }));
                 }

@@ -2,6 +2,9 @@ using System;
 using System.IO;
 using System.Reflection;
 using System.Threading;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Vallalin.Tests
 {
@@ -13,15 +16,59 @@ namespace Vallalin.Tests
     {
         public static readonly string Root = Path.Combine(Path.GetTempPath(), "vallalin-test-" + Guid.NewGuid().ToString("N").Substring(0, 8));
 
+        public const string Eicar = @"X5O!P%@AP[4\PZX54(P^)7CC)7}$" + "EICAR-STANDARD-ANTIVIRUS-TEST-FILE!$H+H*";
+
         static Machine()
         {
-            Directory.CreateDirectory(Root);
+            // The stand-in machine's seed, as stubs/run lays it out.
+            string repo = AppDomain.CurrentDomain.BaseDirectory;
+            while (!File.Exists(Path.Combine(repo, "Vallalin.sln"))) repo = Path.GetDirectoryName(repo);
+            Copy(Path.Combine(repo, "stubs", "machine"), Root);
+            foreach (string f in Directory.GetFiles(Path.Combine(Root, "WMI"), "*.json", SearchOption.AllDirectories))
+                File.WriteAllText(f, File.ReadAllText(f).Replace("@2DAYS", Dmtf(-2)).Replace("@1DAY", Dmtf(-1)));
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MpCmdRun.exe"), Path.Combine(Root, "Windows Defender", "MpCmdRun.exe"), true);
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "home", "local"));
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "home", "config"));
             Environment.CurrentDirectory = Root;
         }
 
         public static void Use() { }
+
+        private static string Dmtf(int days) { return DateTime.UtcNow.AddDays(days).ToString("yyyyMMddHHmmss") + ".000000+000"; }
+
+        private static void Copy(string from, string to)
+        {
+            Directory.CreateDirectory(to);
+            foreach (string f in Directory.GetFiles(from)) File.Copy(f, Path.Combine(to, Path.GetFileName(f)), true);
+            foreach (string d in Directory.GetDirectories(from)) Copy(d, Path.Combine(to, Path.GetFileName(d)));
+        }
+
+        /// <summary>A folder of the stand-in machine with an EICAR test file and a clean file.</summary>
+        public static string InfectedFolder(string name)
+        {
+            string d = Path.Combine(Root, name);
+            Directory.CreateDirectory(d);
+            File.WriteAllText(Path.Combine(d, "eicar.com"), Eicar);
+            File.WriteAllText(Path.Combine(d, "clean.txt"), "hello");
+            return d;
+        }
+
+        /// <summary>Changes one property of a stand-in WMI class (the first object).</summary>
+        public static void SetWmi(string ns, string cls, string prop, string json)
+        {
+            string f = Path.Combine(Root, "WMI", ns, cls + ".json");
+            string s = File.ReadAllText(f);
+            s = System.Text.RegularExpressions.Regex.Replace(s, "\"" + prop + "\":(\"[^\"]*\"|[^,}]*)", "\"" + prop + "\":" + json);
+            File.WriteAllText(f, s);
+        }
+
+        /// <summary>Pumps the UI thread's messages until the condition holds (at most 30 s).</summary>
+        public static bool Pump(Func<bool> until)
+        {
+            DateTime end = DateTime.Now.AddSeconds(30);
+            while (!until() && DateTime.Now < end) { System.Windows.Forms.Application.DoEvents(); Thread.Sleep(20); }
+            return until();
+        }
 
         /// <summary>Private members of the program, read as the program itself reads them.</summary>
         public static T Get<T>(object o, string field)
