@@ -84,6 +84,18 @@ namespace Vallalin
                     Defender.WriteExclusion(Arg(a, 0) == "add", Arg(a, 1), Arg(a, 2));
                     PrintExcl(o);
                     break;
+                case "pause":
+                    Defender.InvokePref("Set", "DisableRealtimeMonitoring", true);
+                    // Without the task the program itself resumes protection when the time is up.
+                    try { CreateResumeTask(Arg(a, 0)); }
+                    catch (Exception e) { o.WriteLine("WARN|задача возобновления не создана: " + e.Message); }
+                    break;
+                case "resume":
+                    ResumeIfPaused();
+                    break;
+                case "imode":
+                    foreach (string p in Rest(a)) Defender.WriteExclusion(Arg(a, 0) == "on", "path", p);
+                    break;
                 default:
                     throw new Exception("неизвестное действие " + verb);
             }
@@ -117,6 +129,31 @@ namespace Vallalin
         public static List<Excl> ListExcl()
         {
             return Defender.ReadExclusions();
+        }
+
+        /// <summary>
+        /// Задача планировщика, которая от имени системы включит защиту через minutes минут или
+        /// («restart») при следующем запуске Windows.
+        /// </summary>
+        private static void CreateResumeTask(string minutes)
+        {
+            dynamic svc = Activator.CreateInstance(Type.GetTypeFromProgID("Schedule.Service"));
+            svc.Connect();
+            dynamic task = svc.NewTask(0);
+            task.RegistrationInfo.Description = "Дозор: включает постоянную защиту после паузы";
+            task.Settings.StartWhenAvailable = true;
+            task.Settings.DisallowStartIfOnBatteries = false;
+            task.Settings.StopIfGoingOnBatteries = false;
+            // Trigger 1 runs once at a time, 8 at boot.
+            dynamic trig = task.Triggers.Create(minutes == "restart" ? 8 : 1);
+            trig.StartBoundary = DateTime.Now.AddMinutes(minutes == "restart" ? 0 : int.Parse(minutes)).ToString("yyyy-MM-ddTHH:mm:ss");
+            dynamic act = task.Actions.Create(0);
+            act.Path = System.Windows.Forms.Application.ExecutablePath;
+            act.Arguments = "--admin resume";
+            task.Principal.UserId = "S-1-5-18";
+            task.Principal.RunLevel = 1;
+            // 6 create or update; 5 is the service logon of the system account.
+            svc.GetFolder("\\").RegisterTaskDefinition(ResumeTask, task, 6, "SYSTEM", null, 5, null);
         }
 
         /// <summary>Снимает паузу: постоянная защита снова включена, задача возобновления удалена.</summary>
