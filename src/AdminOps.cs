@@ -96,6 +96,18 @@ namespace Vallalin
                 case "imode":
                     foreach (string p in Rest(a)) Defender.WriteExclusion(Arg(a, 0) == "on", "path", p);
                     break;
+                case "prefs":
+                    foreach (string kv in a)
+                    {
+                        string[] p = kv.Split('=');
+                        string fail = Guard.AdminPref(p[0], p.Length > 1 && p[1] == "1");
+                        if (fail != null) o.WriteLine(fail);
+                    }
+                    break;
+                case "cfa-app":
+                    if (Arg(a, 0) != "list") Guard.AdminCfaAllow(Arg(a, 0) == "add", Arg(a, 1));
+                    foreach (string app in Guard.AdminCfaList()) o.WriteLine("APP|" + app);
+                    break;
                 default:
                     throw new Exception("неизвестное действие " + verb);
             }

@@ -6,15 +6,9 @@ using System.Windows.Forms;
 namespace Vallalin
 {
     // placeholder: each form below is written for real by the issue that owns it.
-    internal class AboutForm : Form { } // placeholder
     internal class BrowserWipeForm : Form { public bool Confirmed, Passwords; } // placeholder
-    internal class CfaAppsForm : Form { public CfaAppsForm(List<string> apps) { } } // placeholder
-    internal class CfaBlockForm : Form { public bool Allow; public CfaBlockForm(string processPath, string targetPath) { } } // placeholder
-    internal class FirstRunForm : Form { public bool Confirmed; public CheckBox Only = new CheckBox(), Pua = new CheckBox(), Cfa = new CheckBox(), Usb = new CheckBox(), Auto = new CheckBox(); } // placeholder
     internal class SandboxBorder : Form { public Func<bool> Enabled2; public Color BorderColor { set { } } public SandboxBorder(Color c) { } public void StartTracking() { } } // placeholder
-    internal class ScheduleForm : Form { public ScheduleForm(Settings cfg) { } } // placeholder
     internal class VtQuickForm : Form { public bool NoAutoStart { set { } } public VtQuickForm(string path, string key) { } public void ShowResult(VtResult r) { } } // placeholder
     internal class VtUploadForm : Form { public VtUploadForm(string path) { } } // placeholder
-    internal class WhatsNewForm : Form { public WhatsNewForm(string sinceVersion) { } public static bool HasNews(string sinceVersion) { return false; } } // placeholder
     internal class BusyForm : Form { public Action<Action<string, int>> Work; public BusyForm(string title, string text) { } } // placeholder
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.Windows.Forms;
 
@@ -6,9 +7,123 @@ namespace Vallalin
 {
     public partial class MainForm : Form
     {
-        private void BuildSettings() { NewPage("settings", "Настройки", null); sOnly = new ToggleSwitch(); } // placeholder
-        private void LoadSettings() { } // placeholder
-        private void SetOnlyMode(bool on, bool quiet) { } // placeholder
+        private static readonly string[] ThreatModes = { "Спрашивать, что делать", "Обезвреживать и сообщать", "Обезвреживать молча" };
+        private static readonly string[] UsbModes = { "ask", "scan", "off" };
+
+        private void BuildSettings()
+        {
+            TableLayoutPanel t = NewPage("settings", "Настройки", null);
+
+            Row(t, MkLabel("Защита", Theme.F(11.5f, true), Theme.Text), Theme.S(8));
+            cardProt = new SettingsCard();
+            sOnly = new ToggleSwitch();
+            rOnly = cardProt.Add("Только Дозор", OnlySubDefault, sOnly);
+            sOnly.CheckedChanged += delegate { if (!loadingSettings) SetOnlyMode(sOnly.Checked, false); };
+            BuildGuardRows(cardProt);
+            cThreat = MkCombo(270, ThreatModes);
+            cardProt.Add("Когда найдена угроза", "Защита обезвреживает её сама. Дозор может спросить, оставить ли файл в карантине", cThreat);
+            cThreat.SelectedIndexChanged += delegate
+            {
+                if (loadingSettings) return;
+                cfg.Set("ThreatMode", cThreat.SelectedIndex == 0 ? "ask" : "auto");
+                cfg.Set("Notify", cThreat.SelectedIndex != 2);
+            };
+            Row(t, cardProt, Theme.S(22));
+
+            Row(t, MkLabel("Проверки", Theme.F(11.5f, true), Theme.Text), Theme.S(8));
+            cardScan = new SettingsCard();
+            FlatButton sched = new FlatButton("Настроить…", true);
+            sched.Click += delegate
+            {
+                using (ScheduleForm f = new ScheduleForm(cfg)) f.ShowDialog(this);
+                rSched.SetSub(ScheduleForm.Describe(cfg), Theme.Muted);
+            };
+            rSched = cardScan.Add("Проверка по расписанию", "", sched);
+            sUsb = MkCombo(270, new[] { "Спрашивать, проверить ли", "Проверять сразу", "Не проверять" });
+            cardScan.Add("Флешки и внешние диски", "Что делать, когда подключают диск", sUsb);
+            sUsb.SelectedIndexChanged += delegate { if (!loadingSettings) cfg.Set("UsbMode", UsbModes[Math.Max(0, sUsb.SelectedIndex)]); };
+            Row(t, cardScan, Theme.S(22));
+
+            Row(t, MkLabel("Windows", Theme.F(11.5f, true), Theme.Text), Theme.S(8));
+            cardWin = new SettingsCard();
+            sAuto = new ToggleSwitch();
+            SettingRow rAuto = cardWin.Add("Запускать вместе с Windows", "Дозор сидит у часов и сообщает о найденном", sAuto);
+            sAuto.CheckedChanged += delegate { if (!loadingSettings) Integrate(rAuto, sAuto, delegate(bool on) { Integration.AutoStart = on; }); };
+            sMenu = new ToggleSwitch();
+            SettingRow rMenu = cardWin.Add("Пункт «Проверить Дозором» в меню файлов", "Правой кнопкой по файлу или папке в Проводнике", sMenu);
+            sMenu.CheckedChanged += delegate { if (!loadingSettings) Integrate(rMenu, sMenu, delegate(bool on) { Integration.ContextMenu = on; }); };
+            BuildAdBlockRow(cardWin);
+            sbxRowBtn = new FlatButton("Установить", true);
+            sbxRowBtn.Click += delegate { if (Sandbox.Installed && pendingSbie == null) { ShowPage("sbx"); } else { InstallSandbox(); } };
+            rSbx = cardWin.Add("Песочница Sandboxie-Plus", "", sbxRowBtn);
+            verBtn = new FlatButton("Проверить обновления", true);
+            verBtn.Click += delegate { CheckUpdatesAsync(true); };
+            rUpd = cardWin.Add("Версия Дозора " + Version, "", verBtn);
+            FlatButton about = new FlatButton("О программе", true);
+            about.Click += delegate { using (AboutForm f = new AboutForm()) f.ShowDialog(this); };
+            cardWin.Add("Дозор", "Что это за программа и откуда её части", about);
+            Row(t, cardWin, 0);
+        }
+
+        /// <summary>Включает или выключает пункт интеграции; при ошибке переключатель возвращается.</summary>
+        private void Integrate(SettingRow row, ToggleSwitch sw, Action<bool> apply)
+        {
+            try { apply(sw.Checked); row.SetSub(row.Sub.Text, Theme.Muted); }
+            catch (Exception e) { Silent(sw, !sw.Checked); row.SetSub("Не получилось: " + e.Message, Theme.Red); }
+        }
+
+        private void LoadSettings()
+        {
+            loadingSettings = true;
+            try
+            {
+                try { sAuto.Checked = Integration.AutoStart; sMenu.Checked = Integration.ContextMenu; } catch { }
+                sOnly.Checked = Defender.DefenderUiHidden;
+                cThreat.SelectedIndex = cfg.Get("ThreatMode", "ask") != "auto" ? 0 : cfg.GetB("Notify", true) ? 1 : 2;
+                sUsb.SelectedIndex = Math.Max(0, Array.IndexOf(UsbModes, cfg.Get("UsbMode", "ask")));
+                rSched.SetSub(ScheduleForm.Describe(cfg), Theme.Muted);
+                string last = cfg.Get("LastUpdateCheck", "");
+                if (!updBusy && pendingUpdate == null) rUpd.SetSub(last == "" ? "Обновления ещё не проверялись" : "Обновления проверены " + (last == DateTime.Today.ToString("yyyy-MM-dd") ? "сегодня" : last), Theme.Muted);
+            }
+            finally { loadingSettings = false; }
+            ShowSbieRow(pendingSbie);
+            LoadGuard();
+            LoadAdBlock();
+        }
+
+        /// <summary>«Только Дозор»: прячет значок и уведомления «Безопасности Windows». quiet — без вопросов (первый запуск).</summary>
+        private void SetOnlyMode(bool on, bool quiet)
+        {
+            if (onlyBusy) return;
+            if (on && !quiet && MessageBox.Show(this, "Стандартный значок и уведомления защиты Windows пропадут — о найденных угрозах будет сообщать только Дозор. "
+                    + "Поэтому он будет запускаться вместе с Windows и сам перезапустится, если его закрыть.\n\nВключить?",
+                    "Только Дозор", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
+            {
+                Silent(sOnly, false);
+                return;
+            }
+            onlyBusy = true;
+            sOnly.Enabled = false;
+            rOnly.SetSub(Defender.IsAdmin ? "Применяю…" : "Подтвердите запрос Windows…", Theme.Muted);
+            Safe.Run(delegate
+            {
+                string err = Guard.ApplyPrefs(new Dictionary<string, string> { { "only", on ? "1" : "0" } });
+                if (err == null && on) { try { Integration.AutoStart = true; } catch { } }
+                try
+                {
+                    BeginInvoke(new Action(delegate
+                    {
+                        onlyBusy = false;
+                        sOnly.Enabled = true;
+                        Silent(sOnly, Defender.DefenderUiHidden);
+                        if (err == null && on) { cfg.Set("Notify", true); LoadSettings(); }
+                        rOnly.SetSub(err == null ? OnlySubDefault : "Не получилось: " + err, err == null ? Theme.Muted : Theme.Red);
+                    }));
+                }
+                catch { }
+            });
+        }
+
         private void CheckUpdatesAsync(bool manual) { } // placeholder
         private void CleanUpdateLeftovers() { } // placeholder
         private void ShowSbieRow(SbieRelease release) { } // placeholder
