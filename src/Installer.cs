@@ -102,9 +102,10 @@ namespace Vallalin
         {
             get
             {
-                // Trailing backslashes are trimmed so "C:\X\" and "C:\X" compare equal.
+                // Trailing backslashes are trimmed so "C:\X\" and "C:\X" compare equal. Both sides
+                // are full paths: InstallDir is relative where Program Files is unknown (Mono).
                 string dir = Path.GetDirectoryName(System.Windows.Forms.Application.ExecutablePath).TrimEnd('\\');
-                return string.Equals(dir, InstallDir.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase);
+                return string.Equals(dir, Path.GetFullPath(InstallDir).TrimEnd('\\'), StringComparison.OrdinalIgnoreCase);
             }
         }
 

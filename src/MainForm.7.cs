@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.IO;
 using System.Windows.Forms;
 
 namespace Vallalin
@@ -57,7 +58,7 @@ namespace Vallalin
             sbxRowBtn.Click += delegate { if (Sandbox.Installed && pendingSbie == null) { ShowPage("sbx"); } else { InstallSandbox(); } };
             rSbx = cardWin.Add("Песочница Sandboxie-Plus", "", sbxRowBtn);
             verBtn = new FlatButton("Проверить обновления", true);
-            verBtn.Click += delegate { CheckUpdatesAsync(true); };
+            verBtn.Click += delegate { if (pendingUpdate != null) InstallUpdate(); else CheckUpdatesAsync(true); };
             rUpd = cardWin.Add("Версия Дозора " + Version, "", verBtn);
             FlatButton about = new FlatButton("О программе", true);
             about.Click += delegate { using (AboutForm f = new AboutForm()) f.ShowDialog(this); };
@@ -124,8 +125,82 @@ namespace Vallalin
             });
         }
 
-        private void CheckUpdatesAsync(bool manual) { } // placeholder
-        private void CleanUpdateLeftovers() { } // placeholder
+        /// <summary>Проверка новой версии Дозора; manual — по кнопке, иначе раз в день сама.</summary>
+        private void CheckUpdatesAsync(bool manual)
+        {
+            if (updBusy) return;
+            updBusy = true;
+            verBtn.Enabled = false;
+            if (manual) rUpd.SetSub("Проверяю обновления…", Theme.Muted);
+            Safe.Run(delegate
+            {
+                string err;
+                UpdateInfo u = Updater.Check(out err);
+                try
+                {
+                    BeginInvoke(new Action(delegate
+                    {
+                        updBusy = false;
+                        verBtn.Enabled = true;
+                        // Also after a failure: the clock would otherwise ask again every second.
+                        cfg.Set("LastUpdateCheck", DateTime.Today.ToString("yyyy-MM-dd"));
+                        if (u != null)
+                        {
+                            pendingUpdate = u;
+                            verBtn.Text = "Обновить до " + u.Version;
+                            rUpd.SetSub("Вышла версия " + u.Version + (string.IsNullOrEmpty(u.Notes) ? "" : ": " + u.Notes), Theme.Green);
+                            if (!manual) Balloon("Вышла новая версия Дозора", "Версия " + u.Version + ". Обновить можно в настройках.", ToolTipIcon.Info, "settings");
+                        }
+                        else if (err != null) rUpd.SetSub(err, manual ? Theme.Red : Theme.Muted);
+                        else rUpd.SetSub("У вас последняя версия", Theme.Muted);
+                    }));
+                }
+                catch { }
+            });
+        }
+
+        /// <summary>Скачивает обновление, сверяет отпечаток и запускает его установку; этот Дозор закрывается.</summary>
+        private void InstallUpdate()
+        {
+            UpdateInfo u = pendingUpdate;
+            if (updBusy || u == null) return;
+            updBusy = true;
+            verBtn.Enabled = false;
+            rUpd.SetSub("Скачиваю версию " + u.Version + "…", Theme.Muted);
+            Safe.Run(delegate
+            {
+                string err;
+                string file = Updater.Download(u, delegate(int p)
+                {
+                    try { BeginInvoke(new Action(delegate { rUpd.SetSub("Скачиваю версию " + u.Version + "… " + p + "%", Theme.Muted); })); } catch { }
+                }, out err);
+                try
+                {
+                    BeginInvoke(new Action(delegate
+                    {
+                        updBusy = false;
+                        verBtn.Enabled = true;
+                        if (file == null) { rUpd.SetSub(err, Theme.Red); return; }
+                        try { Updater.RunInstaller(file); }
+                        catch (Exception e) { rUpd.SetSub("Не удалось запустить установку: " + e.Message, Theme.Red); return; }
+                        QuitNow();
+                    }));
+                }
+                catch { }
+            });
+        }
+
+        /// <summary>Удаляет временные папки прежних обновлений Дозора и песочницы.</summary>
+        private void CleanUpdateLeftovers()
+        {
+            string mine = Path.GetDirectoryName(Application.ExecutablePath);
+            foreach (string d in Directory.GetDirectories(Path.GetTempPath(), "vallalin-update-*"))
+            {
+                // The copy that is running now may itself be in such a folder.
+                if (string.Equals(Path.GetFullPath(d).TrimEnd('\\', '/'), mine.TrimEnd('\\', '/'), StringComparison.OrdinalIgnoreCase)) continue;
+                try { Directory.Delete(d, true); } catch { }
+            }
+        }
         private void ShowSbieRow(SbieRelease release) { } // placeholder
         private void SyncVtMenu() { } // placeholder
         private void HashFile(string path) { } // placeholder

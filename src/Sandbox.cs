@@ -17,7 +17,8 @@ namespace Vallalin
  public static class Sandbox
  {
   public const string Box="DefaultBox";
-  const string Repo="https://api.github.com/repos/sandboxie-plus/Sandboxie/releases/latest";
+  // The address can be pointed elsewhere (a local stand-in) through VALLALIN_GITHUB_API.
+  static readonly string Repo=(Environment.GetEnvironmentVariable("VALLALIN_GITHUB_API")??"https://api.github.com/")+"repos/sandboxie-plus/Sandboxie/releases/latest";
   public const string SourceUrl="https://github.com/sandboxie-plus/Sandboxie";
   public const string Publisher="NOVASYNC LABS PTE. LTD.";                 /* кто обязан подписать установщик; чужой подписью установщик не запускается */
   const string UninstallKey=@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\Sandboxie-Plus_is1";

@@ -24,7 +24,8 @@ namespace Vallalin {
     }
 
     public static class Updater {
-        public const string BaseUrl = "https://zenmefen.example/project/vallalin/";
+        // The address can be pointed elsewhere (a local stand-in) through VALLALIN_UPDATE_URL.
+        public static readonly string BaseUrl = Environment.GetEnvironmentVariable("VALLALIN_UPDATE_URL") ?? "https://zenmefen.example/project/vallalin/";
 
         /// <summary>
         /// An exception thrown from a static constructor would make every later call to Updater

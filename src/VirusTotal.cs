@@ -46,7 +46,8 @@ namespace Vallalin {
     }
 
     public static class VirusTotal {
-        private const string Api = "https://www.virustotal.com/api/v3/";
+        // The address can be pointed elsewhere (a local stand-in) through VALLALIN_VT_API.
+        private static readonly string Api = Environment.GetEnvironmentVariable("VALLALIN_VT_API") ?? "https://www.virustotal.com/api/v3/";
 
         // больше этого бесплатный API не принимает
         public const long MaxUpload = 32L * 1024 * 1024;
