@@ -1,3 +1,4 @@
+extern alias web;
 using System;
 using System.IO;
 using System.Reflection;
@@ -27,10 +28,28 @@ namespace Vallalin.Tests
             foreach (string f in Directory.GetFiles(Path.Combine(Root, "WMI"), "*.json", SearchOption.AllDirectories))
                 File.WriteAllText(f, File.ReadAllText(f).Replace("@2DAYS", Dmtf(-2)).Replace("@1DAY", Dmtf(-1)));
             File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MpCmdRun.exe"), Path.Combine(Root, "Windows Defender", "MpCmdRun.exe"), true);
+            // The web stand-in, as stubs/run starts it, on a free local port.
+            System.Net.Sockets.TcpListener free = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            free.Start();
+            int port = ((System.Net.IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            Web = web::WebStandIn.Start(port, Path.Combine(Root, "web"));
+            Environment.SetEnvironmentVariable("VALLALIN_VT_API", Web + "vt/api/v3/");
+            Environment.SetEnvironmentVariable("VALLALIN_UPDATE_URL", Web + "update/");
+            Environment.SetEnvironmentVariable("VALLALIN_GITHUB_API", Web + "github/");
+            // Restored files leave temporary exclusions in the machine-wide emulated registry.
+            AppDomain.CurrentDomain.ProcessExit += delegate
+            {
+                using (Microsoft.Win32.RegistryKey k = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows Defender\Exclusions\TemporaryPaths", true))
+                    if (k != null) foreach (string n in k.GetValueNames()) if (n.StartsWith(Root)) k.DeleteValue(n, false);
+            };
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "home", "local"));
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "home", "config"));
             Environment.CurrentDirectory = Root;
         }
+
+        public static readonly string Web;
+        public const string VtKey = "0123456789abcdef0123456789abcdef0123456789abcdef0123456789abcdef";
 
         public static void Use() { }
 
