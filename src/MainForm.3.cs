@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Security.Cryptography;
+using System.Threading;
 using System.Windows.Forms;
 
 namespace Vallalin
@@ -638,6 +639,133 @@ namespace Vallalin
                 }
                 catch { }
             });
+        }
+
+        // Пункты меню файлов следуют состоянию: VirusTotal — пока сохранён ключ, песочница — пока она установлена.
+        void SyncVtMenu()
+        {
+            try { Integration.VtMenu = VtKey() != ""; } catch (Exception e) { Installer.LogError(e); }
+            try { Integration.SbMenu = Sandbox.Installed; } catch (Exception e) { Installer.LogError(e); }
+            if (miSbx != null) miSbx.Visible = Sandbox.Installed;
+        }
+
+        void HashFile(string path)
+        {
+            if (vtBusy) return;
+            if (!File.Exists(path)) { vtMsg.ForeColor = Theme.Red; vtMsg.Text = "Файл не найден: " + path; return; }
+            vtBusy = true; vtPick.Enabled = false; vtUpload.Visible = false;
+            vtBanner.Visible = false; vtListCard.Visible = false;
+            vtMsg.ForeColor = Theme.Muted; vtMsg.Text = "Считаю отпечаток файла…";
+            Safe.Run(delegate
+            {
+                string hash = null, err = null;
+                long size = 0;
+                try { size = new FileInfo(path).Length; hash = Sandbox.Sha256(path); }
+                catch (Exception e) { err = e.Message; }
+                try
+                {
+                    BeginInvoke(new Action(delegate
+                    {
+                        vtBusy = false; vtPick.Enabled = true;
+                        if (err != null) { vtMsg.ForeColor = Theme.Red; vtMsg.Text = "Не удалось прочитать файл: " + err; return; }
+                        vtPath = path; vtSize = size; vtHash = hash;
+                        vtOpen.Visible = vtCopy.Visible = true;
+                        FillVtInfo(null);
+                        if (VtKey() != "") QueryVt();
+                        else vtMsg.Text = "Отпечаток готов. Чтобы спросить VirusTotal, сохраните ключ выше — он бесплатный.";
+                    }));
+                }
+                catch { }
+            });
+        }
+
+        void ShowVt(VtResult r)
+        {
+            int state; string title, sub;
+            VtQuickForm.Verdict(r, out state, out title, out sub);
+            vtMsg.Text = "";
+            vtBanner.Set(state, title, sub);
+            vtBanner.Visible = true;
+            // Only a file VirusTotal does not know yet can be sent.
+            vtUpload.Visible = r.Http == 404 && r.Error == null;
+            VtQuickForm.FillEngines(vtList, r);
+            vtListCard.Visible = r.Engines.Count > 0;
+            FitLastColumn(vtList);
+            FillVtInfo(r);
+        }
+
+        void FillVtInfo(VtResult r)
+        {
+            vtInfo.Clear();
+            vtInfo.Visible = vtPath != null;
+            if (vtPath == null) return;
+            vtInfo.Add("Файл", Path.GetFileName(vtPath));
+            vtInfo.Add("Размер", SizeText(vtSize));
+            vtInfo.Add("Отпечаток SHA-256", vtHash ?? "");
+            if (r == null || !r.Found) return;
+            if (r.Date != DateTime.MinValue) vtInfo.Add("Последняя проверка", Ago(r.Date));
+            if (r.Type != "") vtInfo.Add("Тип", r.Type);
+            if (r.Name != "") vtInfo.Add("Известен как", r.Name);
+            if (r.Label != "") vtInfo.Add("Название угрозы", r.Label, Theme.Red);
+        }
+
+        void UploadVt()
+        {
+            string key = VtKey(), path = vtPath, hash = vtHash;
+            if (vtBusy || path == null || key == "") return;
+            if (vtSize > VirusTotal.MaxUpload)
+            {
+                MessageBox.Show(this, "Файл больше " + SizeText(VirusTotal.MaxUpload) + " — через бесплатный ключ VirusTotal такие не принимает. Его можно отправить на сайте virustotal.com.",
+                    "VirusTotal", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                return;
+            }
+            using (VtUploadForm f = new VtUploadForm(path))
+            {
+                f.ShowDialog(this);
+                if (!f.Confirmed) return;
+            }
+            vtBusy = true; vtPick.Enabled = false; vtUpload.Visible = false;
+            vtMsg.ForeColor = Theme.Muted; vtMsg.Text = "Отправляю файл в VirusTotal…";
+            Safe.Run(delegate
+            {
+                string err;
+                VtResult r = null;
+                string id = VirusTotal.Upload(key, path, out err);
+                if (id != null)
+                {
+                    try { BeginInvoke(new Action(delegate { vtMsg.Text = "Файл отправлен. Антивирусы проверяют его — обычно это 1–3 минуты…"; })); } catch { }
+                    // The free key allows 4 requests a minute: a poll every 20 s leaves room for
+                    // the final lookup. VirusTotal is given up to 10 minutes.
+                    for (int i = 0; i < 30; i++)
+                    {
+                        Thread.Sleep(20000);
+                        bool done = VirusTotal.AnalysisDone(key, id, out err);
+                        if (err != null) break;
+                        if (done) { r = VirusTotal.Lookup(key, hash); break; }
+                    }
+                    if (r == null && err == null) err = "VirusTotal не успел проверить файл за 10 минут — спросите его позже кнопкой «Выбрать файл…»";
+                }
+                try
+                {
+                    BeginInvoke(new Action(delegate
+                    {
+                        vtBusy = false; vtPick.Enabled = true;
+                        if (r != null) { if (hash == vtHash) ShowVt(r); return; }
+                        vtMsg.ForeColor = Theme.Red; vtMsg.Text = "Не получилось: " + err;
+                        vtUpload.Visible = hash == vtHash;
+                    }));
+                }
+                catch { }
+            });
+        }
+
+        // Быстрая проверка одного файла в отдельном небольшом окне.
+        void OpenVtQuick(string path)
+        {
+            VtQuickForm q = new VtQuickForm(path, VtKey());
+            q.FormClosed += delegate { q.Dispose(); };
+            q.Show();
+            q.Activate();
         }
     }
 }

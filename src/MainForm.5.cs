@@ -142,8 +142,9 @@ namespace Vallalin {
             };
             // The sample result is injected from Shown, after the dialog is visible.
             using (VtQuickForm q = new VtQuickForm(Application.ExecutablePath, "") { NoAutoStart = true }) { q.Shown += delegate { q.ShowResult(VirusTotal.ParseForTest(sample)); }; shot(q, "vt-quick"); }
-            // The system drive root always exists, so the dialog has a real drive to show.
-            using (UsbForm u = new UsbForm(Path.GetPathRoot(Environment.SystemDirectory))) { shot(u, "usb"); }
+            // The system drive root always exists, so the dialog has a real drive to show (without
+            // a system folder, as under Mono, the current one's).
+            using (UsbForm u = new UsbForm(Path.GetPathRoot(Environment.SystemDirectory != "" ? Environment.SystemDirectory : Environment.CurrentDirectory))) { shot(u, "usb"); }
             using (ScheduleForm sf = new ScheduleForm(new Settings())) { shot(sf, "schedule"); }
             using (InstallModeForm im = new InstallModeForm()) { shot(im, "install-mode"); }
             using (BrowserWipeForm bw = new BrowserWipeForm()) { shot(bw, "browser-wipe"); }

@@ -202,12 +202,6 @@ namespace Vallalin
             }
         }
         private void ShowSbieRow(SbieRelease release) { } // placeholder
-        private void SyncVtMenu() { } // placeholder
-        private void HashFile(string path) { } // placeholder
-        private void ShowVt(VtResult r) { } // placeholder
-        private void FillVtInfo(VtResult r) { } // placeholder
-        private void UploadVt() { } // placeholder
-        private void OpenVtQuick(string path) { } // placeholder
 
         /// <summary>Переключатель меняется без вызова своего обработчика.</summary>
         private void Silent(ToggleSwitch t, bool on)

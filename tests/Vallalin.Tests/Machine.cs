@@ -34,6 +34,7 @@ namespace Vallalin.Tests
             int port = ((System.Net.IPEndPoint)free.LocalEndpoint).Port;
             free.Stop();
             Web = web::WebStandIn.Start(port, Path.Combine(Root, "web"));
+            for (int i = 0; i < 4; i++) File.AppendAllText(Path.Combine(Root, "web", "vt-keys.txt"), Key(i) + "\n");
             Environment.SetEnvironmentVariable("VALLALIN_VT_API", Web + "vt/api/v3/");
             Environment.SetEnvironmentVariable("VALLALIN_UPDATE_URL", Web + "update/");
             Environment.SetEnvironmentVariable("VALLALIN_GITHUB_API", Web + "github/");
@@ -50,6 +51,9 @@ namespace Vallalin.Tests
 
         public static readonly string Web;
         public const string VtKey = "0123456789abcdef0123456789abcdef0123456789abcdef0123456789abcdef";
+
+        /// <summary>More keys the VirusTotal stand-in knows, one a test, each with its own rate.</summary>
+        public static string Key(int i) { return new string((char)('a' + i), 64); }
 
         public static void Use() { }
 
