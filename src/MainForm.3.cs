@@ -481,8 +481,10 @@ namespace Vallalin
                 // `err` is the outer variable, overwritten here by the elevated call. The message
                 // shown on failure comes from this call, not from preparing the installer.
                 string o; var ok = Defender.RunAdmin(out o, out err, "sbie-install", file);
-                // временная копия
-                try { Directory.Delete(Path.GetDirectoryName(file), true); } catch { }
+                // Only the temporary folder that Sandbox.Download made goes; an installer found
+                // beside Vallalin.exe stays where it is.
+                string dl = Path.GetDirectoryName(file);
+                if (Path.GetFileName(dl).StartsWith("vallalin-update-sbie-", StringComparison.OrdinalIgnoreCase)) { try { Directory.Delete(dl, true); } catch { } }
                 try
                 {
                     BeginInvoke(new Action(delegate

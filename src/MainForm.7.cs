@@ -201,7 +201,35 @@ namespace Vallalin
                 try { Directory.Delete(d, true); } catch { }
             }
         }
-        private void ShowSbieRow(SbieRelease release) { } // placeholder
+        /// <summary>
+        /// Строка песочницы в настройках: не установлена — «Установить», установлена — её
+        /// версия, вышла новее — «Обновить до …». Без выпуска проверяет GitHub в фоне.
+        /// </summary>
+        private void ShowSbieRow(SbieRelease release)
+        {
+            if (rSbx == null) return;
+            if (release != null) pendingSbie = release;
+            bool ins = Sandbox.Installed;
+            string ver = ins ? Sandbox.InstalledVersion : "";
+            if (pendingSbie != null && Sandbox.IsNewer(pendingSbie.Version, ver))
+            {
+                sbxRowBtn.Text = ins ? "Обновить до " + pendingSbie.Version : "Установить";
+                rSbx.SetSub(ins ? "Установлена версия " + ver + ", вышла " + pendingSbie.Version : "Не установлена. Последняя версия — " + pendingSbie.Version, ins ? Theme.Green : Theme.Muted);
+            }
+            else
+            {
+                sbxRowBtn.Text = ins ? "Открыть" : "Установить";
+                rSbx.SetSub(ins ? "Установлена версия " + (ver == "" ? "неизвестна" : ver) : "Не установлена. Запускает программы изолированно, не пуская их в систему", Theme.Muted);
+            }
+            if (release != null || pendingSbie != null || sbieChecking) return;
+            sbieChecking = true;
+            Safe.Run(delegate
+            {
+                string err;
+                SbieRelease rel = Sandbox.Latest(out err);
+                try { BeginInvoke(new Action(delegate { sbieChecking = false; if (rel != null) ShowSbieRow(rel); })); } catch { }
+            });
+        }
 
         /// <summary>Переключатель меняется без вызова своего обработчика.</summary>
         private void Silent(ToggleSwitch t, bool on)

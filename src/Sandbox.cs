@@ -73,7 +73,7 @@ namespace Vallalin
   }
 
   public static string InstallDir
-  {get{return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),"Sandboxie-Plus");}}
+  {get{return Path.GetFullPath(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),"Sandboxie-Plus"));}}   /* полный путь: программы в песочнице запускаются из своей папки */
   public static string StartExe {get{return Path.Combine(InstallDir,"Start.exe");}}
   public static string ManagerExe {get{return Path.Combine(InstallDir,"SandMan.exe");}}
   /// <summary>
@@ -302,11 +302,14 @@ namespace Vallalin
 
   /* папки песочницы в меню «Пуск» — общая и пользователя */
   static string[] StartMenuDirs
-  {get{return new string[]
-  {
-   Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonPrograms),"Sandboxie-Plus"),
-   Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs),"Sandboxie-Plus"),
-  };}}
+  {get{
+   // Where the system names no Start menu folder (Mono), there is none: "" would make the
+   // sandbox's own install folder look like one.
+   List<string> dirs=new List<string>();
+   foreach(Environment.SpecialFolder f in new Environment.SpecialFolder[]{Environment.SpecialFolder.CommonPrograms,Environment.SpecialFolder.Programs})
+   {string b=Environment.GetFolderPath(f);if(b!="")dirs.Add(Path.Combine(b,"Sandboxie-Plus"));}
+   return dirs.ToArray();
+  }}
 
   /* ярлыки песочницы на общем и личном рабочем столе */
   static IEnumerable<string> DesktopLinks()
