@@ -736,11 +736,12 @@ namespace Vallalin
    if(!Directory.Exists(root))return items;
    string drive=(Environment.GetEnvironmentVariable("SystemDrive")??"C:").Substring(0,1).ToUpperInvariant();
    // The all-users and current-user Start menu and desktop, as seen inside the box.
+   // Built part by part, so the paths hold on any system's separator.
    string[] bases=new string[]{
-    Path.Combine(root,@"drive\"+drive+@"\ProgramData\Microsoft\Windows\Start Menu\Programs"),
-    Path.Combine(root,@"user\current\AppData\Roaming\Microsoft\Windows\Start Menu\Programs"),
-    Path.Combine(root,@"user\current\Desktop"),
-    Path.Combine(root,@"drive\"+drive+@"\Users\Public\Desktop")};
+    Path.Combine(root,"drive",drive,"ProgramData","Microsoft","Windows","Start Menu","Programs"),
+    Path.Combine(root,"user","current","AppData","Roaming","Microsoft","Windows","Start Menu","Programs"),
+    Path.Combine(root,"user","current","Desktop"),
+    Path.Combine(root,"drive",drive,"Users","Public","Desktop")};
    // Names are unique across all sources, so the first source in bases wins. The folder scan below
    // also skips a program already listed under the same name.
    HashSet<string> seen=new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -777,9 +778,9 @@ namespace Vallalin
    }
 
    /* то, что установлено в папку без ярлыка */
-   string[] progs=new string[]{Path.Combine(root,@"drive\"+drive+@"\Program Files"),
-    Path.Combine(root,@"drive\"+drive+@"\Program Files (x86)"),
-    Path.Combine(root,@"user\current\AppData\Local\Programs")};
+   string[] progs=new string[]{Path.Combine(root,"drive",drive,"Program Files"),
+    Path.Combine(root,"drive",drive,"Program Files (x86)"),
+    Path.Combine(root,"user","current","AppData","Local","Programs")};
    foreach(string p in progs)
    {
     try

@@ -66,6 +66,26 @@ namespace Vallalin.Tests
             foreach (string d in Directory.GetDirectories(from)) Copy(d, Path.Combine(to, Path.GetFileName(d)));
         }
 
+        private static string Repo
+        {
+            get
+            {
+                string r = AppDomain.CurrentDomain.BaseDirectory;
+                while (!File.Exists(Path.Combine(r, "Vallalin.sln"))) r = Path.GetDirectoryName(r);
+                return r;
+            }
+        }
+
+        /// <summary>Lays out the Sandboxie-Plus stand-in as stubs/run does with VALLALIN_SANDBOXIE=1.</summary>
+        public static void InstallSandboxie()
+        {
+            string from = Path.Combine(Repo, "stubs", "Sandboxie", "bin", AppDomain.CurrentDomain.BaseDirectory.Contains("Release") ? "Release" : "Debug", "net48");
+            string to = Path.Combine(Root, "Sandboxie-Plus");
+            Directory.CreateDirectory(to);
+            foreach (string n in new[] { "Start", "SbieIni", "SandMan", "unins000" }) File.Copy(Path.Combine(from, "Start.exe"), Path.Combine(to, n + ".exe"), true);
+            File.Copy(Path.Combine(from, "SbieDll.dll"), Path.Combine(to, "SbieDll.dll"), true);
+        }
+
         /// <summary>A folder of the stand-in machine with an EICAR test file and a clean file.</summary>
         public static string InfectedFolder(string name)
         {
