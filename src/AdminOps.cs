@@ -108,6 +108,9 @@ namespace Vallalin
                     if (Arg(a, 0) != "list") Guard.AdminCfaAllow(Arg(a, 0) == "add", Arg(a, 1));
                     foreach (string app in Guard.AdminCfaList()) o.WriteLine("APP|" + app);
                     break;
+                case "startup":
+                    Autoruns.WriteApproved(Microsoft.Win32.Registry.LocalMachine, Arg(a, 0), Arg(a, 1), Arg(a, 2) == "1");
+                    break;
                 default:
                     throw new Exception("неизвестное действие " + verb);
             }

@@ -15,7 +15,7 @@ namespace Vallalin.Tests
     /// </summary>
     public static class Machine
     {
-        public static readonly string Root = Path.Combine(Path.GetTempPath(), "vallalin-test-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+        public static readonly string Root = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "machine-" + Guid.NewGuid().ToString("N").Substring(0, 8));
 
         public const string Eicar = @"X5O!P%@AP[4\PZX54(P^)7CC)7}$" + "EICAR-STANDARD-ANTIVIRUS-TEST-FILE!$H+H*";
 

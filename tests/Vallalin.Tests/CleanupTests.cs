@@ -1,0 +1,129 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using Microsoft.Win32;
+using Xunit;
+
+namespace Vallalin.Tests
+{
+    public class CleanupTests
+    {
+        public CleanupTests() { Machine.Use(); }
+
+        private const string Run = @"Software\Microsoft\Windows\CurrentVersion\Run";
+
+        [Fact]
+        public void StartupListPutsSuspiciousFirstAndDisablingSticks()
+        {
+            string tag = Guid.NewGuid().ToString("N").Substring(0, 6);
+            Directory.CreateDirectory(Path.Combine(Machine.Root, "tmp"));
+            string tmpExe = Path.Combine(Machine.Root, "tmp", "upd" + tag + ".exe");
+            File.WriteAllText(tmpExe, "MZ");
+            string ok = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Vallalin.exe");
+            string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Microsoft", "Windows", "Start Menu", "Programs", "Startup");
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "notes" + tag + ".bat"), "echo");
+            using (RegistryKey k = Registry.CurrentUser.CreateSubKey(Run))
+            {
+                k.SetValue("Ok" + tag, "\"" + ok + "\" --tray");
+                k.SetValue("Gone" + tag, "C:\\Old\\gone" + tag + ".exe /min");
+                k.SetValue("Tmp" + tag, tmpExe);
+            }
+            try
+            {
+                List<StartupItem> l = Autoruns.List().FindAll(delegate(StartupItem i) { return i.Name.EndsWith(tag); });
+                Assert.Equal(new[] { "Tmp" + tag }, l.FindAll(delegate(StartupItem i) { return i.Level == 2; }).ConvertAll(delegate(StartupItem i) { return i.Name; }));
+                Assert.Equal(2, l[0].Level);
+                StartupItem ok2 = l.Find(delegate(StartupItem i) { return i.Name == "Ok" + tag; });
+                Assert.Equal(0, ok2.Level);
+                Assert.Equal(ok, ok2.File);
+                Assert.Equal("Реестр (пользователь)", ok2.Source);
+                StartupItem gone = l.Find(delegate(StartupItem i) { return i.Name == "Gone" + tag; });
+                Assert.Equal(1, gone.Level);
+                Assert.StartsWith("Файл не найден", gone.Reason);
+                StartupItem bat = l.Find(delegate(StartupItem i) { return i.Name == "notes" + tag; });
+                Assert.Equal("Папка «Автозагрузка»", bat.Source);
+                Assert.Equal(1, bat.Level);
+
+                string err;
+                Assert.True(Autoruns.SetEnabled(ok2, false, out err));
+                Assert.False(Autoruns.List().Find(delegate(StartupItem i) { return i.Name == "Ok" + tag; }).Enabled);
+                Assert.True(Autoruns.SetEnabled(ok2, true, out err));
+                Assert.True(Autoruns.List().Find(delegate(StartupItem i) { return i.Name == "Ok" + tag; }).Enabled);
+            }
+            finally
+            {
+                using (RegistryKey k = Registry.CurrentUser.CreateSubKey(Run))
+                    foreach (string n in new[] { "Ok", "Gone", "Tmp" }) k.DeleteValue(n + tag, false);
+            }
+        }
+
+        [Fact]
+        public void MachineWideEntriesChangeThroughTheAdminHelper()
+        {
+            string name = "Machine" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            using (RegistryKey k = Registry.LocalMachine.CreateSubKey(Run)) k.SetValue(name, "/usr/bin/env");
+            try
+            {
+                StartupItem it = Autoruns.List().Find(delegate(StartupItem i) { return i.Name == name; });
+                Assert.True(it.NeedAdmin);
+                string err;
+                Assert.True(Autoruns.SetEnabled(it, false, out err), err);
+                Assert.False(Autoruns.List().Find(delegate(StartupItem i) { return i.Name == name; }).Enabled);
+            }
+            finally { using (RegistryKey k = Registry.LocalMachine.CreateSubKey(Run)) k.DeleteValue(name, false); }
+        }
+
+        [Fact]
+        public void CleanupDeletesOnlyOldFilesAndCountsTheFreshAsSkipped()
+        {
+            string dir = Path.Combine(Machine.Root, "Temp-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            string old = Path.Combine(dir, "old.tmp"), fresh = Path.Combine(dir, "fresh.tmp");
+            File.WriteAllText(old, new string('x', 1000));
+            File.WriteAllText(fresh, "y");
+            File.SetLastWriteTime(old, DateTime.Now.AddDays(-2));
+            // The temp category's rules on a folder of the test's own, never the machine's temp.
+            CleanCategory temp = Cleaner.Categories().Find(delegate(CleanCategory c) { return c.Key == "temp"; });
+            temp.Dirs.Clear();
+            temp.Dirs.Add(dir);
+            Cleaner.Analyze(temp);
+            Assert.Equal(1000, temp.Size);
+            CleanResult r = new CleanResult();
+            Cleaner.Clean(temp, r);
+            Assert.False(File.Exists(old));
+            Assert.True(File.Exists(fresh));
+            Assert.Equal(1000, r.Freed);
+            Assert.Equal(1, r.Skipped);
+            string o, err;
+            Assert.True(Defender.RunAdmin(out o, out err, "clean", "wtemp"));
+            Assert.Matches(@"^CLEAN\|\d+\|\d+\|\d+", o);
+        }
+
+        [Fact]
+        public void BrowserWipeTakesHistoryAndCookiesKeepsBookmarksAndPasswordsUnlessAsked()
+        {
+            string local = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+            string chrome = Path.Combine(local, "Google\\Chrome\\User Data", "Default");
+            Directory.CreateDirectory(Path.Combine(chrome, "Local Storage"));
+            foreach (string f in new[] { "History", "Cookies", "Bookmarks", "Login Data" }) File.WriteAllText(Path.Combine(chrome, f), f);
+            File.WriteAllText(Path.Combine(chrome, "Local Storage", "x.ldb"), "x");
+            string ff = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Mozilla\\Firefox\\Profiles", "abc.default");
+            Directory.CreateDirectory(ff);
+            foreach (string f in new[] { "prefs.js", "cookies.sqlite", "places.sqlite", "logins.json" }) File.WriteAllText(Path.Combine(ff, f), f);
+
+            Cleaner.WipeBrowsers(false);
+            Assert.False(File.Exists(Path.Combine(chrome, "History")));
+            Assert.False(File.Exists(Path.Combine(chrome, "Cookies")));
+            Assert.False(Directory.Exists(Path.Combine(chrome, "Local Storage")));
+            Assert.True(File.Exists(Path.Combine(chrome, "Bookmarks")));
+            Assert.True(File.Exists(Path.Combine(chrome, "Login Data")));
+            Assert.False(File.Exists(Path.Combine(ff, "cookies.sqlite")));
+            Assert.True(File.Exists(Path.Combine(ff, "places.sqlite")));
+            Assert.True(File.Exists(Path.Combine(ff, "logins.json")));
+            Cleaner.WipeBrowsers(true);
+            Assert.False(File.Exists(Path.Combine(chrome, "Login Data")));
+            Assert.False(File.Exists(Path.Combine(ff, "logins.json")));
+        }
+    }
+}
