@@ -17,10 +17,8 @@ namespace Vallalin
             Link("Sandboxie-Plus — песочница с открытым кодом", Sandbox.SourceUrl);
             Y += Theme.S(10);
             FlatButton close = new FlatButton("Закрыть", true);
-            close.Location = new Point(W - Pad - close.Width, Y);
             close.Click += delegate { Close(); };
-            Controls.Add(close);
-            ClientSize = new Size(W, close.Bottom + Pad);
+            AddButtons(close);
         }
 
         private void Link(string text, string url)

@@ -33,11 +33,7 @@ namespace Vallalin
             go.Click += delegate { Confirmed = true; Close(); };
             FlatButton cancel = new FlatButton("Отмена", true);
             cancel.Click += delegate { Close(); };
-            cancel.Location = new Point(Pad, Y);
-            go.Location = new Point(cancel.Right + Theme.S(10), Y);
-            Controls.Add(cancel);
-            Controls.Add(go);
-            ClientSize = new Size(W, go.Bottom + Pad);
+            AddButtons(cancel, go);
         }
     }
 }

@@ -76,11 +76,7 @@ namespace Vallalin
             allow.Click += delegate { Allow = true; Close(); };
             FlatButton deny = new FlatButton("Не разрешать", true);
             deny.Click += delegate { Close(); };
-            allow.Location = new Point(Pad, Y);
-            deny.Location = new Point(allow.Right + Theme.S(10), Y);
-            Controls.Add(allow);
-            Controls.Add(deny);
-            ClientSize = new Size(W, allow.Bottom + Pad);
+            AddButtons(allow, deny);
         }
     }
 }

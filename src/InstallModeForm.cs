@@ -27,10 +27,8 @@ namespace Vallalin
             Y = card.Bottom + Theme.S(14);
             AddText("Скачанное из интернета и то, что вы запускаете сами, защита проверяет и в этом режиме.", Theme.F(9f), Theme.Muted, Theme.S(10));
             FlatButton cancel = new FlatButton("Отмена", true);
-            cancel.Location = new Point(W - Pad - cancel.Width, Y);
             cancel.Click += delegate { Close(); };
-            Controls.Add(cancel);
-            ClientSize = new Size(W, cancel.Bottom + Pad);
+            AddButtons(cancel);
         }
     }
 }

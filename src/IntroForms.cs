@@ -24,11 +24,7 @@ namespace Vallalin
             ok.Click += delegate { Confirmed = true; Close(); };
             FlatButton skip = new FlatButton("Пропустить", true);
             skip.Click += delegate { Close(); };
-            ok.Location = new Point(Pad, Y);
-            skip.Location = new Point(ok.Right + Theme.S(10), Y);
-            Controls.Add(ok);
-            Controls.Add(skip);
-            ClientSize = new Size(W, ok.Bottom + Pad);
+            AddButtons(ok, skip);
         }
 
         private CheckBox Option(string title, string sub, bool on)
@@ -66,10 +62,8 @@ namespace Vallalin
                 Y += Theme.S(8);
             }
             FlatButton ok = new FlatButton("Понятно");
-            ok.Location = new Point(Pad, Y);
             ok.Click += delegate { Close(); };
-            Controls.Add(ok);
-            ClientSize = new Size(W, ok.Bottom + Pad);
+            AddButtons(ok);
         }
 
         private static List<string[]> Since(string sinceVersion)

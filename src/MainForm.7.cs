@@ -37,7 +37,7 @@ namespace Vallalin
             sched.Click += delegate
             {
                 using (ScheduleForm f = new ScheduleForm(cfg)) f.ShowDialog(this);
-                rSched.SetSub(ScheduleForm.Describe(cfg), Theme.Muted);
+                rSched.SetSub(ScheduleText(cfg, DateTime.Now), Theme.Muted);
             };
             rSched = cardScan.Add("Проверка по расписанию", "", sched);
             sUsb = MkCombo(270, new[] { "Спрашивать, проверить ли", "Проверять сразу", "Не проверять" });
@@ -66,6 +66,28 @@ namespace Vallalin
             Row(t, cardWin, 0);
         }
 
+        /// <summary>Когда проверки по расписанию и когда ближайшая, например «Быстрая — каждый день в 13:00. Следующая — завтра в 13:00».</summary>
+        private static string ScheduleText(Settings cfg, DateTime now)
+        {
+            bool daily = cfg.GetB("Daily", false), weekly = cfg.GetB("Weekly", false);
+            if (!daily && !weekly) return "Выключена";
+            int dh = cfg.GetI("DailyHour", 13), wd = cfg.GetI("WeeklyDay", 6), wh = cfg.GetI("WeeklyHour", 3);
+            string text = (daily ? "Быстрая — каждый день в " + dh.ToString("00") + ":00" : "")
+                + (daily && weekly ? "; " : "")
+                + (weekly ? "полная — " + DayNames[Math.Max(0, Math.Min(6, wd))] + " в " + wh.ToString("00") + ":00" : "");
+            // Runs start within the first 50 minutes of the hour and once a day (OnClock).
+            DateTime next = DateTime.MaxValue;
+            for (int d = 0; d <= 7; d++)
+            {
+                DateTime day = now.Date.AddDays(d);
+                bool later = d > 0;
+                if (daily && (later || now.Hour < dh || (now.Hour == dh && now.Minute < 50)) && day.AddHours(dh) < next) next = day.AddHours(dh);
+                if (weekly && ((int)day.DayOfWeek + 6) % 7 == wd && (later || now.Hour < wh || (now.Hour == wh && now.Minute < 50)) && day.AddHours(wh) < next) next = day.AddHours(wh);
+            }
+            string when = next.Date == now.Date ? "сегодня" : next.Date == now.Date.AddDays(1) ? "завтра" : next.ToString("dd.MM");
+            return char.ToUpper(text[0]) + text.Substring(1) + ". Следующая — " + when + " в " + next.ToString("HH:mm");
+        }
+
         /// <summary>Включает или выключает пункт интеграции; при ошибке переключатель возвращается.</summary>
         private void Integrate(SettingRow row, ToggleSwitch sw, Action<bool> apply)
         {
@@ -82,7 +104,7 @@ namespace Vallalin
                 sOnly.Checked = Defender.DefenderUiHidden;
                 cThreat.SelectedIndex = cfg.Get("ThreatMode", "ask") != "auto" ? 0 : cfg.GetB("Notify", true) ? 1 : 2;
                 sUsb.SelectedIndex = Math.Max(0, Array.IndexOf(UsbModes, cfg.Get("UsbMode", "ask")));
-                rSched.SetSub(ScheduleForm.Describe(cfg), Theme.Muted);
+                rSched.SetSub(ScheduleText(cfg, DateTime.Now), Theme.Muted);
                 string last = cfg.Get("LastUpdateCheck", "");
                 if (!updBusy && pendingUpdate == null) rUpd.SetSub(last == "" ? "Обновления ещё не проверялись" : "Обновления проверены " + (last == DateTime.Today.ToString("yyyy-MM-dd") ? "сегодня" : last), Theme.Muted);
             }

@@ -8,7 +8,6 @@ namespace Vallalin
     internal class ScheduleForm : VallalinDialog
     {
         private static readonly string[] Days = { "понедельник", "вторник", "среда", "четверг", "пятница", "суббота", "воскресенье" };
-        private static readonly string[] DaysIn = { "по понедельникам", "по вторникам", "по средам", "по четвергам", "по пятницам", "по субботам", "по воскресеньям" };
 
         public ScheduleForm(Settings cfg) : base("Проверка по расписанию", 560)
         {
@@ -41,11 +40,7 @@ namespace Vallalin
             };
             FlatButton cancel = new FlatButton("Отмена", true);
             cancel.Click += delegate { Close(); };
-            save.Location = new Point(Pad, Y);
-            cancel.Location = new Point(save.Right + Theme.S(10), Y);
-            Controls.Add(save);
-            Controls.Add(cancel);
-            ClientSize = new Size(W, save.Bottom + Pad);
+            AddButtons(save, cancel);
         }
 
         private static ComboBox Hours(int selected)
@@ -54,33 +49,6 @@ namespace Vallalin
             for (int h = 0; h < 24; h++) c.Items.Add(h.ToString("00") + ":00");
             c.SelectedIndex = Math.Max(0, Math.Min(23, selected));
             return c;
-        }
-
-        /// <summary>Когда проверки по расписанию и когда ближайшая, например «Каждый день в 13:00. Следующая — завтра в 13:00».</summary>
-        public static string Describe(Settings cfg)
-        {
-            return Describe(cfg, DateTime.Now);
-        }
-
-        public static string Describe(Settings cfg, DateTime now)
-        {
-            bool daily = cfg.GetB("Daily", false), weekly = cfg.GetB("Weekly", false);
-            if (!daily && !weekly) return "Выключена";
-            int dh = cfg.GetI("DailyHour", 13), wd = cfg.GetI("WeeklyDay", 6), wh = cfg.GetI("WeeklyHour", 3);
-            string text = (daily ? "Быстрая — каждый день в " + dh.ToString("00") + ":00" : "")
-                + (daily && weekly ? "; " : "")
-                + (weekly ? "полная — " + DaysIn[Math.Max(0, Math.Min(6, wd))] + " в " + wh.ToString("00") + ":00" : "");
-            // Runs start within the first 50 minutes of the hour and once a day (OnClock).
-            DateTime next = DateTime.MaxValue;
-            for (int d = 0; d <= 7; d++)
-            {
-                DateTime day = now.Date.AddDays(d);
-                if (daily && (d > 0 || now.Hour < dh || (now.Hour == dh && now.Minute < 50)) && day.AddHours(dh) < next) next = day.AddHours(dh);
-                if (weekly && ((int)day.DayOfWeek + 6) % 7 == wd && (d > 0 || now.Hour < wh || (now.Hour == wh && now.Minute < 50)) && day.AddHours(wh) < next) next = day.AddHours(wh);
-            }
-            string when = next.Date == now.Date ? "сегодня" : next.Date == now.Date.AddDays(1) ? "завтра" : next.ToString("dd.MM");
-            text = char.ToUpper(text[0]) + text.Substring(1);
-            return text + ". Следующая — " + when + " в " + next.ToString("HH:mm");
         }
     }
 }

@@ -14,17 +14,12 @@ namespace Vallalin
             TopMost = true;
             AddText("Подключён диск " + driveRoot.TrimEnd('\\'), Theme.F(13.5f, true), Theme.Text, Theme.S(6));
             AddText("Флешки — частый путь вирусов между компьютерами. Проверить диск, прежде чем открывать файлы с него?", Theme.F(10f), Theme.Muted, Theme.S(18));
+            AddText("Как поступать с дисками, меняется в настройках.", Theme.F(9f), Theme.Muted, Theme.S(14));
             FlatButton yes = new FlatButton("Проверить");
             yes.Click += delegate { Scan = true; Close(); };
             FlatButton no = new FlatButton("Не сейчас", true);
             no.Click += delegate { Close(); };
-            yes.Location = new Point(Pad, Y);
-            no.Location = new Point(yes.Right + Theme.S(10), Y);
-            Controls.Add(yes);
-            Controls.Add(no);
-            AddText("Как поступать с дисками, меняется в настройках.", Theme.F(9f), Theme.Muted, 0);
-            Controls[Controls.Count - 1].Top = yes.Bottom + Theme.S(14);
-            ClientSize = new Size(W, Controls[Controls.Count - 1].Bottom + Pad);
+            AddButtons(yes, no);
         }
     }
 }

@@ -41,6 +41,20 @@ namespace Vallalin
             return l;
         }
 
+        /// <summary>Кнопки в ряд на месте Y; окно заканчивается под ними.</summary>
+        protected void AddButtons(params FlatButton[] buttons)
+        {
+            int x = Pad;
+            foreach (FlatButton b in buttons)
+            {
+                b.Location = new Point(x, Y);
+                Controls.Add(b);
+                x = b.Right + Theme.S(10);
+            }
+            Y = buttons[0].Bottom;
+            ClientSize = new Size(W, Y + Pad);
+        }
+
         /// <summary>Карточка настроек на месте Y; её высота растёт со строками.</summary>
         protected SettingsCard AddCard(int gap)
         {

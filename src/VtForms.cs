@@ -157,12 +157,7 @@ namespace Vallalin
             FlatButton cancel = new FlatButton("Отмена", !personal);
             cancel.Click += delegate { Close(); };
             // For a personal document the safe choice comes first.
-            FlatButton first = personal ? cancel : send, second = personal ? send : cancel;
-            first.Location = new Point(Pad, Y);
-            second.Location = new Point(first.Right + Theme.S(10), Y);
-            Controls.Add(first);
-            Controls.Add(second);
-            ClientSize = new Size(W, first.Bottom + Pad);
+            if (personal) AddButtons(cancel, send); else AddButtons(send, cancel);
         }
     }
 }

@@ -92,17 +92,17 @@ namespace Vallalin.Tests
             Settings cfg = new Settings();
             cfg.Set("Daily", false);
             cfg.Set("Weekly", false);
-            Assert.Equal("Выключена", ScheduleForm.Describe(cfg));
+            Assert.Equal("Выключена", (string)Machine.Call(typeof(MainForm), "ScheduleText", cfg, DateTime.Now));
             cfg.Set("Daily", true);
             cfg.Set("DailyHour", "13");
-            Assert.EndsWith("сегодня в 13:00", ScheduleForm.Describe(cfg, new DateTime(2026, 12, 15, 13, 20, 0)));
-            Assert.EndsWith("завтра в 13:00", ScheduleForm.Describe(cfg, new DateTime(2026, 12, 15, 13, 55, 0)));
+            Assert.EndsWith("сегодня в 13:00", (string)Machine.Call(typeof(MainForm), "ScheduleText", cfg, new DateTime(2026, 12, 15, 13, 20, 0)));
+            Assert.EndsWith("завтра в 13:00", (string)Machine.Call(typeof(MainForm), "ScheduleText", cfg, new DateTime(2026, 12, 15, 13, 55, 0)));
             cfg.Set("Daily", false);
             cfg.Set("Weekly", true);
             cfg.Set("WeeklyDay", "6");
             cfg.Set("WeeklyHour", "3");
             // 15.12.2026 is a Tuesday; the next Sunday is the 20th.
-            Assert.Equal("Полная — по воскресеньям в 03:00. Следующая — 20.12 в 03:00", ScheduleForm.Describe(cfg, new DateTime(2026, 12, 15, 10, 0, 0)));
+            Assert.Equal("Полная — по воскресеньям в 03:00. Следующая — 20.12 в 03:00", (string)Machine.Call(typeof(MainForm), "ScheduleText", cfg, new DateTime(2026, 12, 15, 10, 0, 0)));
         }
     }
 }
