@@ -111,19 +111,16 @@ static class MpCmdRun
         string res = "file:_" + file;
         List<Dictionary<string, object>> threats = WmiStore.Load(NS, "MSFT_MpThreat");
         Dictionary<string, object> t = threats.Find(delegate(Dictionary<string, object> x) { return Convert.ToInt64(x["ThreatID"]) == EicarId; });
-        if (t == null) threats.Add(t = new Dictionary<string, object> { { "ThreatID", EicarId }, { "ThreatName", EicarName }, { "SeverityID", 5 }, { "CategoryID", 42 }, { "Resources", new string[0] } });
+        if (t == null) threats.Add(t = new Dictionary<string, object> { { "ThreatID", EicarId }, { "ThreatName", EicarName }, { "SeverityID", 5 }, { "Resources", new string[0] } });
         List<string> rs = new List<string>((string[])t["Resources"] ?? new string[0]);
         if (!rs.Contains(res)) rs.Add(res);
         t["Resources"] = rs.ToArray();
-        t["IsActive"] = false;
         WmiStore.Save(NS, "MSFT_MpThreat", threats);
 
         List<Dictionary<string, object>> dets = WmiStore.Load(NS, "MSFT_MpThreatDetection");
         dets.Add(new Dictionary<string, object> {
-            { "DetectionID", "{" + Guid.NewGuid().ToString().ToUpperInvariant() + "}" }, { "ThreatID", EicarId }, { "ThreatStatusID", 3 },
-            { "ActionSuccess", true }, { "InitialDetectionTime", Dmtf(now) }, { "LastThreatStatusChangeTime", Dmtf(now) },
-            { "RemediationTime", Dmtf(now) }, { "Resources", new[] { res } }, { "ProcessName", "Unknown" },
-            { "DomainUser", Environment.UserDomainName + "\\" + Environment.UserName } });
+            { "ThreatID", EicarId }, { "ThreatStatusID", 3 }, { "ActionSuccess", true }, { "InitialDetectionTime", Dmtf(now) },
+            { "LastThreatStatusChangeTime", Dmtf(now) }, { "Resources", new[] { res } }, { "ProcessName", "Unknown" } });
         WmiStore.Save(NS, "MSFT_MpThreatDetection", dets);
 
         Event(1116, now, file, "Не применимо");
@@ -152,9 +149,9 @@ static class MpCmdRun
         string[] v = Convert.ToString(s["AntivirusSignatureVersion"]).Split('.');
         v[2] = (int.Parse(v[2]) + 1).ToString(CultureInfo.InvariantCulture);
         string ver = string.Join(".", v);
-        s["AntivirusSignatureVersion"] = s["AntispywareSignatureVersion"] = ver;
-        s["AntivirusSignatureLastUpdated"] = s["AntispywareSignatureLastUpdated"] = Dmtf(DateTime.Now);
-        s["AntivirusSignatureAge"] = s["AntispywareSignatureAge"] = 0;
+        s["AntivirusSignatureVersion"] = ver;
+        s["AntivirusSignatureLastUpdated"] = Dmtf(DateTime.Now);
+        s["AntivirusSignatureAge"] = 0;
         WmiStore.Save(NS, "MSFT_MpComputerStatus", st);
         Console.WriteLine("AntiVirus Signature Version: " + ver);
         Console.WriteLine("Signature update finished.");
