@@ -141,10 +141,9 @@ namespace Vallalin
 
         private static bool OddPlace(string path)
         {
+            // The places Guard finds odd for exclusions, and programs' own data folders (not Windows').
             string p = path.Replace('/', '\\').ToLowerInvariant();
-            string temp = Path.GetTempPath().Replace('/', '\\').ToLowerInvariant();
-            return p.StartsWith(temp) || p.Contains("\\temp\\") || p.Contains("\\tmp\\") || p.Contains("\\downloads\\") || p.Contains("\\загрузки\\")
-                || p.Contains("\\users\\public\\") || (p.Contains("\\appdata\\roaming\\") || p.Contains("\\programdata\\")) && !p.Contains("\\microsoft\\");
+            return Guard.TempReason(path) != null || (p.Contains("\\appdata\\roaming\\") || p.Contains("\\programdata\\")) && !p.Contains("\\microsoft\\");
         }
 
         /// <summary>Оценка записи: 0 обычная, 1 стоит взглянуть, 2 подозрительная, и почему.</summary>

@@ -330,17 +330,8 @@ namespace Vallalin
         {
             List<Excl> list = new List<Excl>();
             string[][] kinds = { new[] { "path", "ExclusionPath" }, new[] { "ext", "ExclusionExtension" }, new[] { "proc", "ExclusionProcess" } };
-            using (ManagementObjectSearcher q = new ManagementObjectSearcher(NS, "SELECT ExclusionPath, ExclusionExtension, ExclusionProcess FROM MSFT_MpPreference"))
-                foreach (ManagementObject o in q.Get())
-                {
-                    foreach (string[] k in kinds)
-                    {
-                        string[] v = Get(o, k[1]) as string[];
-                        // Without rights Windows answers with a placeholder instead of the list.
-                        if (v != null) foreach (string s in v) if (s != "" && !s.StartsWith("N/A")) list.Add(new Excl { Kind = k[0], Value = s });
-                    }
-                    o.Dispose();
-                }
+            foreach (string[] k in kinds)
+                foreach (string s in PrefList(k[1])) list.Add(new Excl { Kind = k[0], Value = s });
             try
             {
                 using (RegistryKey k = Registry.LocalMachine.OpenSubKey(TempExclKey))
@@ -366,6 +357,21 @@ namespace Vallalin
             using (ManagementObjectSearcher q = new ManagementObjectSearcher(NS, "SELECT " + name + " FROM MSFT_MpPreference"))
                 foreach (ManagementObject o in q.Get()) { long v = Num(o, name, def); o.Dispose(); return v; }
             return def;
+        }
+
+        /// <summary>Список из MSFT_MpPreference (исключения, разрешённые программы); пустой, если его нет.</summary>
+        public static List<string> PrefList(string name)
+        {
+            List<string> list = new List<string>();
+            using (ManagementObjectSearcher q = new ManagementObjectSearcher(NS, "SELECT " + name + " FROM MSFT_MpPreference"))
+                foreach (ManagementObject o in q.Get())
+                {
+                    string[] v = Get(o, name) as string[];
+                    // Without rights Windows answers with a placeholder instead of the list.
+                    if (v != null) foreach (string s in v) if (s != "" && !s.StartsWith("N/A")) list.Add(s);
+                    o.Dispose();
+                }
+            return list;
         }
 
         /// <summary>Вызов Set/Add/Remove у MSFT_MpPreference; ошибка — исключение.</summary>

@@ -82,15 +82,7 @@ namespace Vallalin
         /// <summary>С правами администратора: список разрешённых программ (строки APP|путь).</summary>
         public static List<string> AdminCfaList()
         {
-            using (System.Management.ManagementObjectSearcher q = new System.Management.ManagementObjectSearcher(@"root\Microsoft\Windows\Defender", "SELECT ControlledFolderAccessAllowedApplications FROM MSFT_MpPreference"))
-                foreach (System.Management.ManagementObject o in q.Get())
-                {
-                    string[] v = null;
-                    try { v = o["ControlledFolderAccessAllowedApplications"] as string[]; } catch { }
-                    o.Dispose();
-                    return v == null ? new List<string>() : new List<string>(Array.FindAll(v, delegate(string s) { return s != "" && !s.StartsWith("N/A"); }));
-                }
-            return new List<string>();
+            return Defender.PrefList("ControlledFolderAccessAllowedApplications");
         }
 
         /// <summary>С правами администратора: разрешить или запретить программе менять защищённые папки.</summary>
@@ -138,7 +130,8 @@ namespace Vallalin
             return TempReason(v);
         }
 
-        private static string TempReason(string v)
+        /// <summary>Почему путь — из временного каталога, загрузок или общей папки; null — не оттуда.</summary>
+        public static string TempReason(string v)
         {
             string p = v.Replace('/', '\\').ToLowerInvariant() + "\\";
             string temp = Path.GetTempPath().Replace('/', '\\').TrimEnd('\\').ToLowerInvariant() + "\\";
