@@ -31,11 +31,13 @@ namespace Vallalin.Tests
             }
             try
             {
+                // A checkout under a temp folder puts every file here on a path Guard rightly finds odd.
+                int odd = Guard.TempReason(AppDomain.CurrentDomain.BaseDirectory) != null ? 1 : 0;
                 List<StartupItem> l = Autoruns.List().FindAll(delegate(StartupItem i) { return i.Name.EndsWith(tag); });
-                Assert.Equal(new[] { "Tmp" + tag }, l.FindAll(delegate(StartupItem i) { return i.Level == 2; }).ConvertAll(delegate(StartupItem i) { return i.Name; }));
+                Assert.Equal(odd == 1 ? new[] { "notes" + tag, "Tmp" + tag } : new[] { "Tmp" + tag }, l.FindAll(delegate(StartupItem i) { return i.Level == 2; }).ConvertAll(delegate(StartupItem i) { return i.Name; }));
                 Assert.Equal(2, l[0].Level);
                 StartupItem ok2 = l.Find(delegate(StartupItem i) { return i.Name == "Ok" + tag; });
-                Assert.Equal(0, ok2.Level);
+                Assert.Equal(odd, ok2.Level);
                 Assert.Equal(ok, ok2.File);
                 Assert.Equal("Реестр (пользователь)", ok2.Source);
                 StartupItem gone = l.Find(delegate(StartupItem i) { return i.Name == "Gone" + tag; });
@@ -43,7 +45,7 @@ namespace Vallalin.Tests
                 Assert.StartsWith("Файл не найден", gone.Reason);
                 StartupItem bat = l.Find(delegate(StartupItem i) { return i.Name == "notes" + tag; });
                 Assert.Equal("Папка «Автозагрузка»", bat.Source);
-                Assert.Equal(1, bat.Level);
+                Assert.Equal(1 + odd, bat.Level);
 
                 string err;
                 Assert.True(Autoruns.SetEnabled(ok2, false, out err));
@@ -95,9 +97,21 @@ namespace Vallalin.Tests
             Assert.True(File.Exists(fresh));
             Assert.Equal(1000, r.Freed);
             Assert.Equal(1, r.Skipped);
+            // Windows paths are single names here: a Chrome cache under "Google\Chrome\User Data" and the
+            // update cache "SoftwareDistribution\Download" in the machine folder, cleaned by the admin helper.
+            string cache = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Google\\Chrome\\User Data", "Default", "Cache");
+            Directory.CreateDirectory(cache);
+            File.WriteAllText(Path.Combine(cache, "data_1"), new string('c', 300));
+            CleanCategory browsers = Cleaner.Categories().Find(delegate(CleanCategory c) { return c.Key == "browsers"; });
+            Cleaner.Analyze(browsers);
+            Assert.Equal(300, browsers.Size);
+            string wu = Path.Combine(Machine.Root, "SoftwareDistribution\\Download");
+            Directory.CreateDirectory(wu);
+            File.WriteAllText(Path.Combine(wu, "kb.cab"), new string('u', 500));
             string o, err;
-            Assert.True(Defender.RunAdmin(out o, out err, "clean", "wtemp"));
-            Assert.Matches(@"^CLEAN\|\d+\|\d+\|\d+", o);
+            Assert.True(Defender.RunAdmin(out o, out err, "clean", "wu"));
+            Assert.StartsWith("CLEAN|500|1|0", o);
+            Assert.False(File.Exists(Path.Combine(wu, "kb.cab")));
         }
 
         [Fact]
