@@ -707,12 +707,13 @@ namespace Vallalin
   {
    // boxPath must start with root. "drive\C\Program Files\App" becomes "C:\Program Files\App", and
    // "drive\C" alone becomes "C:\". 12 and 8 are the lengths of "user\current" and "user\all".
-   string rel=boxPath.Substring(root.Length).TrimStart('\\');
-   if(rel.StartsWith("drive\\",StringComparison.OrdinalIgnoreCase)&&rel.Length>=7)
-     return rel.Substring(6,1)+":"+(rel.Length>7?rel.Substring(7):@"\");
-   if(rel.StartsWith(@"user\current",StringComparison.OrdinalIgnoreCase))
+   // The box path may use either separator; the drive path is given with Windows' own.
+   string rel=boxPath.Substring(root.Length).TrimStart('\\','/'),key=rel.Replace('/','\\');
+   if(key.StartsWith("drive\\",StringComparison.OrdinalIgnoreCase)&&rel.Length>=7)
+     return rel.Substring(6,1)+":"+(rel.Length>7?key.Substring(7):@"\");
+   if(key.StartsWith(@"user\current",StringComparison.OrdinalIgnoreCase))
      return Environment.GetFolderPath(Environment.SpecialFolder.UserProfile)+rel.Substring(12);
-   if(rel.StartsWith(@"user\all",StringComparison.OrdinalIgnoreCase))
+   if(key.StartsWith(@"user\all",StringComparison.OrdinalIgnoreCase))
      return Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData)+rel.Substring(8);
    return boxPath;
   }

@@ -22,7 +22,9 @@ using System.Text.RegularExpressions;
 static class SandboxieStandIn
 {
     static string Dir { get { return AppDomain.CurrentDomain.BaseDirectory; } }
-    static string Ini { get { return Path.GetFullPath("Sandboxie.ini"); } }
+    // The stand-in machine is the folder that holds Sandboxie-Plus/, whatever the working folder.
+    static string Machine { get { return Path.GetDirectoryName(Dir.TrimEnd('/')); } }
+    static string Ini { get { return Path.Combine(Machine, "Sandboxie.ini"); } }
 
     static int Main(string[] args)
     {
@@ -80,7 +82,7 @@ static class SandboxieStandIn
                 if (l.Trim().StartsWith("FileRootPath=", StringComparison.OrdinalIgnoreCase)) { root = l.Trim().Substring(13); break; }
         root = Regex.Replace(root.Replace(@"\??\", ""), "%SANDBOX%", "DefaultBox", RegexOptions.IgnoreCase);
         root = Regex.Replace(root, "%USER%", Environment.UserName, RegexOptions.IgnoreCase);
-        return Path.GetFullPath(root.Replace('\\', '/'));
+        return Path.GetFullPath(Path.Combine(Machine, root.Replace('\\', '/')));
     }
 
     static int SbieIni(string[] args)

@@ -38,13 +38,47 @@ namespace Vallalin.Tests
             for (int i = 0; i < 50 && Sandbox.SandboxedIds(true).Count == 0; i++) Thread.Sleep(100);
             Assert.NotEmpty(Sandbox.SandboxedIds(true));
             Assert.False(Sandbox.IsSandboxedPid(System.Diagnostics.Process.GetCurrentProcess().Id));
-            string prog = Path.Combine(Sandbox.BoxRoot, "drive", "C", "Program Files", "Tool");
-            Directory.CreateDirectory(prog);
-            File.Copy(Path.Combine(Machine.Root, "Sandboxie-Plus", "SandMan.exe"), Path.Combine(prog, "tool.exe"));
-            Assert.Contains(Sandbox.InstalledInBox(), delegate(SbieItem it) { return it.VirtualPath.EndsWith("tool.exe"); });
+            // Programs in the box are listed by the path they have inside it; only the one that also
+            // exists outside the box (here a folder named "C:\Program Files\Both") is marked so.
+            foreach (string n in new[] { "Tool", "Both" })
+            {
+                string prog = Path.Combine(Sandbox.BoxRoot, "drive", "C", "Program Files", n);
+                Directory.CreateDirectory(prog);
+                File.WriteAllText(Path.Combine(prog, n.ToLowerInvariant() + ".exe"), "MZ");
+            }
+            Directory.CreateDirectory(Path.Combine(Machine.Root, @"C:\Program Files\Both"));
+            System.Collections.Generic.List<SbieItem> items = Sandbox.InstalledInBox();
+            Assert.Equal(new[] { @"C:\Program Files\Both\both.exe", @"C:\Program Files\Tool\tool.exe" }, items.ConvertAll(delegate(SbieItem it) { return it.VirtualPath; }));
+            Assert.Equal(new[] { "both (есть и в системе)", "tool" }, items.ConvertAll(delegate(SbieItem it) { return it.Name; }));
             Sandbox.Clear();
             Assert.Empty(Sandbox.SandboxedIds(true));
             Assert.False(Sandbox.HasContent);
+        }
+
+        [Fact]
+        public void TheSelectedProgramStartsInTheBox()
+        {
+            Machine.InstallSandboxie();
+            string prog = Path.Combine(Sandbox.BoxRoot, "drive", "C", "Program Files", "Run");
+            Directory.CreateDirectory(prog);
+            string ran = Path.Combine(Machine.Root, "ran.txt");
+            File.WriteAllText(Path.Combine(prog, "run.exe"), "#!/bin/sh\necho \"$LD_PRELOAD\" > '" + ran + "'\nexec sleep 30\n");
+            System.Diagnostics.Process.Start("chmod", "+x \"" + Path.Combine(prog, "run.exe") + "\"").WaitForExit();
+            Machine.Ui(delegate
+            {
+                using (MainForm f = new MainForm())
+                {
+                    f.Show();
+                    Machine.Call(f, "ShowPage", "sbx");
+                    ListView list = Machine.Get<ListView>(f, "sbxList");
+                    list.Items[0].Selected = true;
+                    Machine.Call(f, "RunSelectedSbx");
+                    Label msg = Machine.Get<Label>(f, "sbxMsg");
+                    Assert.True(Machine.Pump(delegate { return msg.Text.StartsWith("Запущено в песочнице"); }), msg.Text);
+                }
+            });
+            Assert.EndsWith("SbieDll.dll", File.ReadAllText(ran).Trim());
+            Sandbox.Clear();
         }
 
         [Fact]
