@@ -394,6 +394,7 @@ namespace Vallalin
                         homePause.Enabled = true;
                         if (!ok) { MessageBox.Show(this, "Не получилось приостановить защиту: " + err, "Пауза защиты", MessageBoxButtons.OK, MessageBoxIcon.Information); return; }
                         cfg.Set("PauseUntil", arg == "restart" ? "restart|" + BootTime().ToString("o") : DateTime.Now.AddMinutes(int.Parse(arg)).ToString("o"));
+                        pauseSetAt = DateTime.Now;
                         RefreshStatusAsync();
                     }));
                 }
@@ -431,12 +432,15 @@ namespace Vallalin
             return new DateTime(b.Year, b.Month, b.Day, b.Hour, b.Minute, 0);
         }
 
+        private DateTime pauseSetAt;
+
         /// <summary>Пауза, поставленная пользователем, ещё действует; left — «осталось 9 мин» или «до перезагрузки».</summary>
         private bool PauseActive(bool realTime, out string left)
         {
             left = "";
             string v = cfg.Get("PauseUntil", "");
-            if (v == "" || realTime) return false;
+            // Defender's status follows a pause a moment later: until then it still reads protection on.
+            if (v == "" || realTime && DateTime.Now - pauseSetAt > TimeSpan.FromMinutes(1)) return false;
             if (v.StartsWith("restart|"))
             {
                 DateTime boot;

@@ -2,7 +2,8 @@
 // "Windows Defender/MpCmdRun.exe" in the stand-in machine (the current folder), which is where
 // %ProgramFiles%\Windows Defender\MpCmdRun.exe resolves under Mono. It is no antivirus: a file
 // is a threat when it holds the EICAR test string. Only the options Vallalin passes:
-//   -Scan -ScanType 1|2|3 [-File <path>]   quick (Desktop, Downloads, temp), full (home), custom
+//   -Scan -ScanType 1|2|3 [-File <path>]   quick (Desktop, Downloads, temp), full (home), custom;
+//                                          excluded paths and extensions are skipped
 //   -Cancel                                stops a running scan
 //   -SignatureUpdate                       fails with an HRESULT while the file "offline" exists
 //   -Restore -ListAll | -Restore -Name <threat> [-FilePath <path>]
@@ -61,6 +62,7 @@ static class MpCmdRun
         else roots.AddRange(new[] { Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), Path.Combine(home, "Downloads"), Path.GetTempPath() });
         Console.WriteLine("Scan starting...");
         List<string> hits = new List<string>();
+        LoadExclusions();
         foreach (string r in roots)
             if (!Walk(r, hits)) { Console.WriteLine("Scan was cancelled."); return 1; }
         foreach (string f in hits) Quarantine(f);
@@ -77,6 +79,7 @@ static class MpCmdRun
     static bool Walk(string path, List<string> hits)
     {
         if (File.Exists(CancelFlag)) { File.Delete(CancelFlag); return false; }
+        if (Excluded(path)) return true;
         try
         {
             if (File.Exists(path))
@@ -92,6 +95,28 @@ static class MpCmdRun
         catch (IOException) { }
         catch (UnauthorizedAccessException) { }
         return true;
+    }
+
+    // Defender skips excluded paths (a folder with all it holds) and extensions, and the files a
+    // restore left unscanned for a while.
+    static readonly List<string> exPaths = new List<string>(), exExts = new List<string>();
+
+    static void LoadExclusions()
+    {
+        Dictionary<string, object> pref = WmiStore.Load(NS, "MSFT_MpPreference")[0];
+        object v;
+        if (pref.TryGetValue("ExclusionPath", out v) && v is string[]) foreach (string p in (string[])v) exPaths.Add(Path.GetFullPath(p).TrimEnd('/', '\\'));
+        if (pref.TryGetValue("ExclusionExtension", out v) && v is string[]) foreach (string e in (string[])v) exExts.Add(e.TrimStart('.', '*').ToLowerInvariant());
+        using (RegistryKey k = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows Defender\Exclusions\TemporaryPaths"))
+            if (k != null) foreach (string p in k.GetValueNames()) exPaths.Add(Path.GetFullPath(p));
+    }
+
+    static bool Excluded(string path)
+    {
+        string full = Path.GetFullPath(path);
+        foreach (string p in exPaths)
+            if (string.Equals(full, p, StringComparison.OrdinalIgnoreCase) || full.StartsWith(p + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) return true;
+        return File.Exists(full) && exExts.Contains(Path.GetExtension(full).TrimStart('.').ToLowerInvariant());
     }
 
     static void Quarantine(string file)

@@ -3,7 +3,8 @@
 // project calls. It answers simple WQL (SELECT list or * FROM class [WHERE p = 'v' | p IS [NOT]
 // NULL [AND …]]) from JSON files of the stand-in machine (the current folder):
 // WMI/<namespace, '\' as '_'>/<class>.json, each an array of objects with Windows' own property
-// names (datetimes as DMTF strings). MSFT_MpPreference's Set, Add and Remove change those files.
+// names (datetimes as DMTF strings). MSFT_MpPreference's Set, Add and Remove change those files;
+// a Set of the Disable* switches also changes the status that follows them.
 // An unknown namespace or class fails as WMI does.
 using System.Collections;
 using System.Collections.Generic;
@@ -183,9 +184,20 @@ namespace System.Management
                 pref[kv.Key] = list.Count > 0 ? list.ToArray() : null;
             }
             WmiStore.Save(scope, cls, rows);
+            if (method == "Set") StatusFollows(inParams.Props);
             Dictionary<string, object> res = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
             res["ReturnValue"] = 0u;
             return new ManagementBaseObject(res);
+        }
+
+        // Defender's status follows its preferences: the parts of MSFT_MpComputerStatus the program reads.
+        private void StatusFollows(Dictionary<string, object> set)
+        {
+            string[,] map = { { "DisableRealtimeMonitoring", "RealTimeProtectionEnabled" }, { "DisableBehaviorMonitoring", "BehaviorMonitorEnabled" }, { "DisableIOAVProtection", "IoavProtectionEnabled" } };
+            List<Dictionary<string, object>> status = WmiStore.Load(scope, "MSFT_MpComputerStatus");
+            for (int i = 0; i < map.GetLength(0); i++)
+                if (set.ContainsKey(map[i, 0]) && set[map[i, 0]] != null) status[0][map[i, 1]] = !Convert.ToBoolean(set[map[i, 0]]);
+            WmiStore.Save(scope, "MSFT_MpComputerStatus", status);
         }
 
         public void Dispose() { }

@@ -52,6 +52,8 @@ namespace Vallalin.Tests
             List<Excl> ex = Defender.GetExclusions(true, out err, out need);
             Assert.Contains(ex, delegate(Excl e) { return e.Kind == "path" && e.Value == file; });
             Assert.Contains(ex, delegate(Excl e) { return e.Kind == "temp" && e.Value == file; });
+            Assert.Equal(0, new MpJob().Run("-Scan -ScanType 3 -File " + Defender.QuoteArg(Path.GetDirectoryName(file)), new StringBuilder()));
+            Assert.True(File.Exists(file));
             // A decision that waits on this detection now finds it restored, not quarantined.
             Detection d = Defender.GetDetections().Find(delegate(Detection x) { return x.Files.Contains(file); });
             Assert.True(Defender.StatusIsUserChoice(d.StatusId));

@@ -117,6 +117,39 @@ namespace Vallalin.Tests
         }
 
         [Fact]
+        public void PauseShowsOnTheHomePageWhileTheStatusCatchesUp()
+        {
+            Machine.SetWmi("root_Microsoft_Windows_Defender", "MSFT_MpComputerStatus", "IsTamperProtected", "false");
+            WithForm(delegate(MainForm f)
+            {
+                Banner home = Banner(f, "homeBanner");
+                Func<string> title = delegate { return Machine.Get<string>(home, "title"); };
+                // The confirmation is answered «Да», as the user would (Mono's button sets no DialogResult).
+                using (Timer yes = new Timer { Interval = 100 })
+                {
+                    yes.Tick += delegate
+                    {
+                        foreach (Form d in Application.OpenForms)
+                            foreach (Control c in d.Controls)
+                                if (c is Button && (((Button)c).DialogResult == DialogResult.Yes || c.Text.Replace("&", "") == "Yes")) { ((Button)c).PerformClick(); return; }
+                    };
+                    yes.Start();
+                    Machine.Call(f, "DoPause", "10");
+                }
+                Assert.True(Machine.Pump(delegate { return title() == "Защита приостановлена вами"; }), title());
+                Assert.False(Defender.GetStatus().RealTime);
+                // A status read a moment before Defender took the pause on keeps the pause.
+                DefStatus late = Defender.GetStatus();
+                late.RealTime = true;
+                Machine.Call(f, "ApplyStatus", late);
+                Assert.Equal("Защита приостановлена вами", title());
+                Machine.Call(f, "DoResume");
+                Assert.True(Machine.Pump(delegate { return home.State == 0; }), title());
+            });
+            Machine.SetWmi("root_Microsoft_Windows_Defender", "MSFT_MpComputerStatus", "IsTamperProtected", "true");
+        }
+
+        [Fact]
         public void InstallModeExcludesTheTempFoldersUntilStopped()
         {
             WithForm(delegate(MainForm f)
