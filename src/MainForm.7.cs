@@ -75,14 +75,17 @@ namespace Vallalin
             string text = (daily ? "Быстрая — каждый день в " + dh.ToString("00") + ":00" : "")
                 + (daily && weekly ? "; " : "")
                 + (weekly ? "полная — " + DayNames[Math.Max(0, Math.Min(6, wd))] + " в " + wh.ToString("00") + ":00" : "");
-            // Runs start within the first 50 minutes of the hour and once a day (OnClock).
+            // Runs start within the first 50 minutes of the hour and once a day (OnClock): today's
+            // is still ahead only when it has not run yet.
+            string today = now.ToString("yyyy-MM-dd");
+            bool dailyDone = cfg.Get("LastDaily", "") == today, weeklyDone = cfg.Get("LastWeekly", "") == today;
             DateTime next = DateTime.MaxValue;
             for (int d = 0; d <= 7; d++)
             {
                 DateTime day = now.Date.AddDays(d);
                 bool later = d > 0;
-                if (daily && (later || now.Hour < dh || (now.Hour == dh && now.Minute < 50)) && day.AddHours(dh) < next) next = day.AddHours(dh);
-                if (weekly && ((int)day.DayOfWeek + 6) % 7 == wd && (later || now.Hour < wh || (now.Hour == wh && now.Minute < 50)) && day.AddHours(wh) < next) next = day.AddHours(wh);
+                if (daily && (later || !dailyDone && (now.Hour < dh || (now.Hour == dh && now.Minute < 50))) && day.AddHours(dh) < next) next = day.AddHours(dh);
+                if (weekly && ((int)day.DayOfWeek + 6) % 7 == wd && (later || !weeklyDone && (now.Hour < wh || (now.Hour == wh && now.Minute < 50))) && day.AddHours(wh) < next) next = day.AddHours(wh);
             }
             string when = next.Date == now.Date ? "сегодня" : next.Date == now.Date.AddDays(1) ? "завтра" : next.ToString("dd.MM");
             return char.ToUpper(text[0]) + text.Substring(1) + ". Следующая — " + when + " в " + next.ToString("HH:mm");

@@ -97,6 +97,10 @@ namespace Vallalin.Tests
             cfg.Set("DailyHour", "13");
             Assert.EndsWith("сегодня в 13:00", (string)Machine.Call(typeof(MainForm), "ScheduleText", cfg, new DateTime(2026, 12, 15, 13, 20, 0)));
             Assert.EndsWith("завтра в 13:00", (string)Machine.Call(typeof(MainForm), "ScheduleText", cfg, new DateTime(2026, 12, 15, 13, 55, 0)));
+            // Today's scan has already run.
+            cfg.Set("LastDaily", "2026-12-15");
+            Assert.EndsWith("завтра в 13:00", (string)Machine.Call(typeof(MainForm), "ScheduleText", cfg, new DateTime(2026, 12, 15, 13, 20, 0)));
+            cfg.Set("LastDaily", "");
             cfg.Set("Daily", false);
             cfg.Set("Weekly", true);
             cfg.Set("WeeklyDay", "6");
