@@ -130,7 +130,8 @@ namespace Vallalin
                 tray.Text = tip.Length > 63 ? tip.Substring(0, 62) + "…" : tip;
             }
 
-            int level = s.Level;
+            // A pause the user asked for is off on purpose: no alarm, no Windows Security.
+            int level = paused ? Banner.Warn : s.Level;
             failStreak = level == 2 ? failStreak + 1 : 0;
             if (lastLevel >= 0 && level == 2 && lastLevel < 2)
                 Balloon("Защита не работает", sub, ToolTipIcon.Warning, "home");

@@ -30,12 +30,12 @@ namespace Vallalin
             Y = Pad;
         }
 
-        /// <summary>Надпись во всю ширину на месте Y (пустая — в строку высотой, для текста позже); Y сдвигается под неё и на отступ.</summary>
+        /// <summary>Надпись во всю ширину на месте Y (пустая — место на две строки для текста, что появится позже); Y сдвигается под неё и на отступ.</summary>
         protected Label AddText(string text, Font f, Color c, int gapAfter)
         {
             int w = W - 2 * Pad;
             Label l = new Label { Text = text, Font = f, ForeColor = c, BackColor = Color.Transparent, Location = new Point(Pad, Y) };
-            l.Size = new Size(w, TextRenderer.MeasureText(text == "" ? " " : text, f, new Size(w, 4000), TextFormatFlags.WordBreak).Height + Theme.S(2));
+            l.Size = new Size(w, TextRenderer.MeasureText(text == "" ? "\n" : text, f, new Size(w, 4000), TextFormatFlags.WordBreak).Height + Theme.S(2));
             Controls.Add(l);
             Y = l.Bottom + gapAfter;
             return l;

@@ -138,6 +138,8 @@ namespace Vallalin.Tests
                 }
                 Assert.True(Machine.Pump(delegate { return title() == "Защита приостановлена вами"; }), title());
                 Assert.False(Defender.GetStatus().RealTime);
+                // Off on purpose: it does not count towards opening Windows Security.
+                Assert.Equal(0, Machine.Get<int>(f, "failStreak"));
                 // A status read a moment before Defender took the pause on keeps the pause.
                 DefStatus late = Defender.GetStatus();
                 late.RealTime = true;
