@@ -440,10 +440,10 @@ namespace Vallalin
             foreach (var f in Walk(dir)) before += f.Length;
             try
             {
-                var p = Process.Start(new ProcessStartInfo("cleanmgr.exe", "/AUTOCLEAN") { UseShellExecute = false, CreateNoWindow = true });
                 // Waits at most 30 min (1,800,000 ms). If the start fails, the size after equals
                 // the size before and nothing is counted as freed.
-                p.WaitForExit(30 * 60 * 1000);
+                using (var p = Process.Start(new ProcessStartInfo("cleanmgr.exe", "/AUTOCLEAN") { UseShellExecute = false, CreateNoWindow = true }))
+                    p.WaitForExit(30 * 60 * 1000);
             }
             catch { }
             long after = 0;
@@ -512,17 +512,34 @@ namespace Vallalin
             catch { return false; }
         }
 
+        /// <summary>
+        /// The folders of a category that lie in the user's own profile, as a category of their
+        /// own. The elevated helper may run under another account, whose profile is not the
+        /// user's, so the user's process cleans these and AdminClean leaves them out.
+        /// </summary>
+        public static CleanCategory ProfilePart(CleanCategory c)
+        {
+            var p = new CleanCategory { MinAgeHours = c.MinAgeHours };
+            p.Dirs = c.Dirs.FindAll(InProfile);
+            return p;
+        }
+
+        static bool InProfile(string dir) { return dir.StartsWith(LocalApp + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase); }
+
         /// <summary>Очистка администраторских категорий от имени службы.</summary>
         public static CleanResult AdminClean(string[] keys)
         {
             var r = new CleanResult();
             // Keys are matched without regard to case. Non-admin categories are ignored even if
-            // their keys are passed, and Categories() resolves folders for the account running
-            // this call.
+            // their keys are passed. Categories() resolves folders for the account running this
+            // call, so the folders of its profile are left to the user's process (ProfilePart).
             var set = new HashSet<string>(keys, StringComparer.OrdinalIgnoreCase);
             foreach (var c in Categories())
                 if (c.Admin && set.Contains(c.Key))
+                {
+                    c.Dirs.RemoveAll(InProfile);
                     Clean(c, r);
+                }
             return r;
         }
     }

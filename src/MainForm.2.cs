@@ -42,9 +42,9 @@ namespace Vallalin
             }
             updMsg.ForeColor = color;
             updMsg.Text = text;
-            // A balloon is shown only while the window is hidden. Its icon depends on the exit
-            // code alone.
-            if (!Visible) Balloon("Обновление баз", text, code == 0 ? ToolTipIcon.Info : ToolTipIcon.Warning, "update");
+            // A balloon is shown only while the window is hidden. Its icon follows the same
+            // success test as the text.
+            if (!Visible) Balloon("Обновление баз", text, err == null && code == 0 ? ToolTipIcon.Info : ToolTipIcon.Warning, "update");
         }
 
         #endregion
@@ -318,6 +318,14 @@ namespace Vallalin
                 // temporary entries.
                 string why = cur != null ? Guard.ExclReason(cur, InstallPathsSet()) : null;
                 if (why != null) { xMsg.ForeColor = Theme.Red; xMsg.Text = "Подозрительно: " + why + ". Если это исключение ставили вы сами для нужной программы — оставьте; если не помните его — уберите."; }
+                else
+                {
+                    // Any other entry, or none, brings back the list's summary in place of an
+                    // earlier entry's warning.
+                    List<Excl> all = new List<Excl>();
+                    foreach (ListViewItem li in xList.Items) all.Add((Excl)li.Tag);
+                    xMsg.ForeColor = Theme.Muted; xMsg.Text = ExclSummary(all);
+                }
                 if (cur != null && cur.Kind == "temp") { xMsg.ForeColor = Theme.Mix(Theme.Amber, Color.Black, 0.25f); xMsg.Text = TempExclText; }
             };
         }
@@ -599,6 +607,7 @@ namespace Vallalin
                         wipeBtn.Enabled = true;
                         cleanAnalyze.Enabled = true;
                         CleanBarOn(false);
+                        UpdateCleanTotal();
                         if (r == null) { cleanBanner.Set(2, "Очистка браузеров не удалась", err); cleanBanner.Visible = true; return; }
                         // The banner is shown as a warning when any file was skipped.
                         cleanBanner.Set(r.Skipped > 0 ? 1 : 0, "Браузеры очищены" + (passwords ? " вместе с паролями" : ""),

@@ -43,9 +43,10 @@ namespace Vallalin
             cleanMsg.Text = adminNeeded && !Defender.IsAdmin
                 ? "Подтвердите запрос Windows… Очистка может занять несколько минут."
                 : "Очищаю… Это может занять несколько минут.";
-            // Non-admin categories are cleaned in this process, admin ones by the elevated helper.
-            // The two lists together are exactly the confirmed selection.
-            var userCats = selected.FindAll(delegate(CleanCategory c) { return !c.Admin; });
+            // Non-admin categories, and the folders of admin ones in the user's own profile, are
+            // cleaned in this process, the rest of admin ones by the elevated helper. The two lists
+            // together are exactly the confirmed selection.
+            var userCats = selected.ConvertAll(delegate(CleanCategory c) { return c.Admin ? Cleaner.ProfilePart(c) : c; });
             var adminKeys = selected.FindAll(delegate(CleanCategory c) { return c.Admin; }).ConvertAll<string>(delegate(CleanCategory c) { return c.Key; });
             Safe.Run(delegate
             {

@@ -60,10 +60,11 @@ namespace Vallalin
                         // so such a product is never reported.
                         try { state = Convert.ToInt64(p["productState"]); } catch { }
                         p.Dispose();
-                        // Defender is filtered both by its path scheme and by its name, so it is
-                        // never listed as "another" antivirus.
+                        // Defender is filtered both by its path scheme and by its own names, so it
+                        // is never listed as "another" antivirus. Another product whose name only
+                        // holds the word, such as Bitdefender, still is.
                         if (path.StartsWith("windowsdefender:", StringComparison.OrdinalIgnoreCase)) continue;
-                        if (nm.IndexOf("Defender", StringComparison.OrdinalIgnoreCase) >= 0) continue;
+                        if (nm.StartsWith("Windows Defender", StringComparison.OrdinalIgnoreCase) || nm.StartsWith("Microsoft Defender", StringComparison.OrdinalIgnoreCase)) continue;
                         // Only products with bit 12 of productState set are kept. For example,
                         // 0x61000 >> 12 is 0x61, so bit 0 is 1 and the product is kept. 0x60100 >>
                         // 12 is 0x60, so it is skipped.

@@ -499,8 +499,7 @@ namespace Vallalin
    // Runs hidden and waits up to timeout ms, then returns even if the process is still running.
    // The exit code is never read, so callers that care check the result themselves.
    ProcessStartInfo psi=new ProcessStartInfo(exe,args);psi.UseShellExecute=false;psi.CreateNoWindow=true;
-   Process p=Process.Start(psi);
-   p.WaitForExit(timeout);
+   using(Process p=Process.Start(psi))p.WaitForExit(timeout);
   }
 
   /* предупреждение перед запуском программы в песочнице.
@@ -794,7 +793,7 @@ namespace Vallalin
       if(dirName.Equals("Common Files",StringComparison.OrdinalIgnoreCase)||dirName.Equals("WindowsApps",StringComparison.OrdinalIgnoreCase)
        ||dirName.StartsWith("Microsoft",StringComparison.OrdinalIgnoreCase)||dirName.StartsWith("Windows",StringComparison.OrdinalIgnoreCase))continue;
       bool inSystem=Directory.Exists(virt);                 /* есть и вне коробки — это не «установленная в песочнице» программа */
-      bool covered=false; foreach(string ud in usedDirs){if(ud.StartsWith(virt,StringComparison.OrdinalIgnoreCase)){covered=true;break;}}
+      bool covered=false; foreach(string ud in usedDirs){if((ud+"\\").StartsWith(virt+"\\",StringComparison.OrdinalIgnoreCase)){covered=true;break;}}
       if(covered)continue;                                  /* ярлыка нет, но программа уже попала в список по другому имени — второй не заводим */
       string main=MainExe(dir);
       if(main==null)continue;

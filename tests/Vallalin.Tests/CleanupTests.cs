@@ -112,6 +112,27 @@ namespace Vallalin.Tests
             Assert.True(Defender.RunAdmin(out o, out err, "clean", "wu"));
             Assert.StartsWith("CLEAN|500|1|0", o);
             Assert.False(File.Exists(Path.Combine(wu, "kb.cab")));
+            // Crash reports: the admin helper may run as another account, so the page's own process
+            // cleans those in the user's profile, and the helper those of the system.
+            string dump = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "CrashDumps", "app.dmp");
+            string mini = Path.Combine(Machine.Root, "Minidump", "sys.dmp");
+            foreach (string f in new[] { dump, mini }) { Directory.CreateDirectory(Path.GetDirectoryName(f)); File.WriteAllText(f, "d"); }
+            Assert.True(Defender.RunAdmin(out o, out err, "clean", "wer"));
+            Assert.True(File.Exists(dump));
+            Assert.False(File.Exists(mini));
+            File.WriteAllText(mini, "d");
+            Machine.Ui(delegate
+            {
+                using (MainForm f = new MainForm())
+                {
+                    f.Show();
+                    Machine.Call(Machine.Get<FlatButton>(f, "cleanAnalyze"), "OnClick", EventArgs.Empty);
+                    Assert.True(Machine.Pump(delegate { return !Machine.Get<bool>(f, "cleanBusy"); }));
+                    foreach (KeyValuePair<string, ToggleSwitch> t in Machine.Get<Dictionary<string, ToggleSwitch>>(f, "cleanToggles")) t.Value.Checked = t.Key == "wer";
+                    Machine.AnswerYes(delegate { Machine.Call(Machine.Get<FlatButton>(f, "cleanRun"), "OnClick", EventArgs.Empty); });
+                    Assert.True(Machine.Pump(delegate { return !Machine.Get<bool>(f, "cleanBusy") && !File.Exists(dump) && !File.Exists(mini); }));
+                }
+            });
         }
 
         [Fact]

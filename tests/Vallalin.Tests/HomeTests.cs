@@ -124,18 +124,7 @@ namespace Vallalin.Tests
             {
                 Banner home = Banner(f, "homeBanner");
                 Func<string> title = delegate { return Machine.Get<string>(home, "title"); };
-                // The confirmation is answered «Да», as the user would (Mono's button sets no DialogResult).
-                using (Timer yes = new Timer { Interval = 100 })
-                {
-                    yes.Tick += delegate
-                    {
-                        foreach (Form d in Application.OpenForms)
-                            foreach (Control c in d.Controls)
-                                if (c is Button && (((Button)c).DialogResult == DialogResult.Yes || c.Text.Replace("&", "") == "Yes")) { ((Button)c).PerformClick(); return; }
-                    };
-                    yes.Start();
-                    Machine.Call(f, "DoPause", "10");
-                }
+                Machine.AnswerYes(delegate { Machine.Call(f, "DoPause", "10"); });
                 Assert.True(Machine.Pump(delegate { return title() == "Защита приостановлена вами"; }), title());
                 Assert.False(Defender.GetStatus().RealTime);
                 // Off on purpose: it does not count towards opening Windows Security.
@@ -183,6 +172,12 @@ namespace Vallalin.Tests
             Assert.True(Defender.RunAdmin(out o, out err, "def-repair", ""));
             Assert.Contains("OK|Убраны запреты в политиках: 1", o);
             Assert.Equal(HealthLevel.OK, Repair.Diagnose(Defender.GetStatus(), false).Worst);
+            // Another antivirus whose name only holds the word «Defender» is still another antivirus.
+            string av = Path.Combine(Machine.Root, "WMI", "root_SecurityCenter2", "AntiVirusProduct.json");
+            string seed = File.ReadAllText(av);
+            File.WriteAllText(av, seed.Trim().TrimEnd(']') + ",{\"displayName\":\"Bitdefender Antivirus\",\"productState\":266240,\"pathToSignedProductExe\":\"C:\\\\Program Files\\\\Bitdefender\\\\bdav.exe\"}]");
+            try { Assert.Equal("Bitdefender Antivirus", Repair.Diagnose(Defender.GetStatus(), false).OtherAv); }
+            finally { File.WriteAllText(av, seed); }
         }
 
         [Fact]

@@ -126,6 +126,25 @@ namespace Vallalin.Tests
             return m.Invoke(o is Type ? null : o, args);
         }
 
+        /// <summary>Runs an action that asks a question, answering «Да» as the user would (Mono's button sets no DialogResult).</summary>
+        public static void AnswerYes(Action asks)
+        {
+            using (System.Windows.Forms.Timer yes = new System.Windows.Forms.Timer { Interval = 100 })
+            {
+                yes.Tick += delegate
+                {
+                    foreach (System.Windows.Forms.Form d in System.Windows.Forms.Application.OpenForms)
+                        foreach (System.Windows.Forms.Control c in d.Controls)
+                        {
+                            System.Windows.Forms.Button b = c as System.Windows.Forms.Button;
+                            if (b != null && (b.DialogResult == System.Windows.Forms.DialogResult.Yes || b.Text.Replace("&", "") == "Yes")) { b.PerformClick(); return; }
+                        }
+                };
+                yes.Start();
+                asks();
+            }
+        }
+
         /// <summary>Runs UI code on its own STA thread, as the program's message loop would.</summary>
         public static void Ui(Action a)
         {
