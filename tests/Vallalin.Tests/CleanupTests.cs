@@ -121,17 +121,13 @@ namespace Vallalin.Tests
             Assert.True(File.Exists(dump));
             Assert.False(File.Exists(mini));
             File.WriteAllText(mini, "d");
-            Machine.Ui(delegate
+            Machine.WithForm(delegate(MainForm f)
             {
-                using (MainForm f = new MainForm())
-                {
-                    f.Show();
-                    Machine.Call(Machine.Get<FlatButton>(f, "cleanAnalyze"), "OnClick", EventArgs.Empty);
-                    Assert.True(Machine.Pump(delegate { return !Machine.Get<bool>(f, "cleanBusy"); }));
-                    foreach (KeyValuePair<string, ToggleSwitch> t in Machine.Get<Dictionary<string, ToggleSwitch>>(f, "cleanToggles")) t.Value.Checked = t.Key == "wer";
-                    Machine.AnswerYes(delegate { Machine.Call(Machine.Get<FlatButton>(f, "cleanRun"), "OnClick", EventArgs.Empty); });
-                    Assert.True(Machine.Pump(delegate { return !Machine.Get<bool>(f, "cleanBusy") && !File.Exists(dump) && !File.Exists(mini); }));
-                }
+                Machine.Call(Machine.Get<FlatButton>(f, "cleanAnalyze"), "OnClick", EventArgs.Empty);
+                Assert.True(Machine.Pump(delegate { return !Machine.Get<bool>(f, "cleanBusy"); }));
+                foreach (KeyValuePair<string, ToggleSwitch> t in Machine.Get<Dictionary<string, ToggleSwitch>>(f, "cleanToggles")) t.Value.Checked = t.Key == "wer";
+                Machine.AnswerYes(delegate { Machine.Call(Machine.Get<FlatButton>(f, "cleanRun"), "OnClick", EventArgs.Empty); });
+                Assert.True(Machine.Pump(delegate { return !Machine.Get<bool>(f, "cleanBusy") && !File.Exists(dump) && !File.Exists(mini); }));
             });
         }
 

@@ -132,20 +132,16 @@ namespace Vallalin.Tests
         public void DecisionWindowClosedKeepsTheFileAndAPathWithQuestionMarkIsOnlyRestored()
         {
             string file = Scan(Machine.InfectedFolder("decide"));
-            Machine.Ui(delegate
+            Machine.WithForm(delegate(MainForm f)
             {
-                using (MainForm f = new MainForm())
-                {
-                    f.Show();
-                    Machine.Call(f, "RunDecision", Decision.None, "Virus:DOS/EICAR_Test_File", null, file);
-                    Assert.Equal("home", Machine.Get<string>(f, "current"));
-                    Assert.False(File.Exists(file));
-                    Label msg = Machine.Get<Label>(f, "qMsg");
-                    Machine.Call(f, "RunDecision", Decision.RestoreExclude, "Virus:DOS/EICAR_Test_File", null, file + "?");
-                    Assert.True(Machine.Pump(delegate { return msg.Text.StartsWith("Восстановлено"); }), msg.Text + "/" + Machine.Get<ListView>(f, "qList").Items.Count);
-                    Assert.Equal("Восстановлено: Virus:DOS/EICAR_Test_File", msg.Text);
-                    Assert.True(File.Exists(file));
-                }
+                Machine.Call(f, "RunDecision", Decision.None, "Virus:DOS/EICAR_Test_File", null, file);
+                Assert.Equal("home", Machine.Get<string>(f, "current"));
+                Assert.False(File.Exists(file));
+                Label msg = Machine.Get<Label>(f, "qMsg");
+                Machine.Call(f, "RunDecision", Decision.RestoreExclude, "Virus:DOS/EICAR_Test_File", null, file + "?");
+                Assert.True(Machine.Pump(delegate { return msg.Text.StartsWith("Восстановлено"); }), msg.Text + "/" + Machine.Get<ListView>(f, "qList").Items.Count);
+                Assert.Equal("Восстановлено: Virus:DOS/EICAR_Test_File", msg.Text);
+                Assert.True(File.Exists(file));
             });
         }
     }

@@ -11,24 +11,12 @@ namespace Vallalin.Tests
     {
         public HomeTests() { Machine.Use(); }
 
-        private static void WithForm(Action<MainForm> test)
-        {
-            Machine.Ui(delegate
-            {
-                using (MainForm f = new MainForm())
-                {
-                    f.Show();
-                    test(f);
-                }
-            });
-        }
-
         private static Banner Banner(MainForm f, string name) { return Machine.Get<Banner>(f, name); }
 
         [Fact]
         public void HomeFollowsTheMachinesState()
         {
-            WithForm(delegate(MainForm f)
+            Machine.WithForm(delegate(MainForm f)
             {
                 Machine.Call(f, "ApplyStatus", Defender.GetStatus());
                 Assert.Equal(0, Banner(f, "homeBanner").State);
@@ -54,7 +42,7 @@ namespace Vallalin.Tests
             string good = Path.Combine(Machine.Root, "scan-good");
             Directory.CreateDirectory(good);
             File.WriteAllText(Path.Combine(good, "a.txt"), "ok");
-            WithForm(delegate(MainForm f)
+            Machine.WithForm(delegate(MainForm f)
             {
                 Banner result = Banner(f, "scanResult");
                 Machine.Call(f, "ShowPage", "scan");
@@ -75,7 +63,7 @@ namespace Vallalin.Tests
         [Fact]
         public void SignatureUpdateSucceedsAndFailsOffline()
         {
-            WithForm(delegate(MainForm f)
+            Machine.WithForm(delegate(MainForm f)
             {
                 Label msg = Machine.Get<Label>(f, "updMsg");
                 Machine.Call(f, "ApplyStatus", Defender.GetStatus());
@@ -96,7 +84,7 @@ namespace Vallalin.Tests
         [Fact]
         public void PauseAndInstallModeCountTheTimeLeft()
         {
-            WithForm(delegate(MainForm f)
+            Machine.WithForm(delegate(MainForm f)
             {
                 Settings cfg = Machine.Get<Settings>(f, "cfg");
                 object[] a = { false, null };
@@ -120,7 +108,7 @@ namespace Vallalin.Tests
         public void PauseShowsOnTheHomePageWhileTheStatusCatchesUp()
         {
             Machine.SetWmi("root_Microsoft_Windows_Defender", "MSFT_MpComputerStatus", "IsTamperProtected", "false");
-            WithForm(delegate(MainForm f)
+            Machine.WithForm(delegate(MainForm f)
             {
                 Banner home = Banner(f, "homeBanner");
                 Func<string> title = delegate { return Machine.Get<string>(home, "title"); };
@@ -143,7 +131,7 @@ namespace Vallalin.Tests
         [Fact]
         public void InstallModeExcludesTheTempFoldersUntilStopped()
         {
-            WithForm(delegate(MainForm f)
+            Machine.WithForm(delegate(MainForm f)
             {
                 Settings cfg = Machine.Get<Settings>(f, "cfg");
                 string tmp = Path.GetTempPath().TrimEnd('/');

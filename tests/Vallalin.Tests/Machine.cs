@@ -145,6 +145,19 @@ namespace Vallalin.Tests
             }
         }
 
+        /// <summary>Runs a test on the main window, shown on the UI thread as the program shows it.</summary>
+        public static void WithForm(Action<MainForm> test)
+        {
+            Ui(delegate
+            {
+                using (MainForm f = new MainForm())
+                {
+                    f.Show();
+                    test(f);
+                }
+            });
+        }
+
         /// <summary>Runs UI code on its own STA thread, as the program's message loop would.</summary>
         public static void Ui(Action a)
         {

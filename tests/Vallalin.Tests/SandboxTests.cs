@@ -64,18 +64,14 @@ namespace Vallalin.Tests
             string ran = Path.Combine(Machine.Root, "ran.txt");
             File.WriteAllText(Path.Combine(prog, "run.exe"), "#!/bin/sh\necho \"$LD_PRELOAD\" > '" + ran + "'\nexec sleep 30\n");
             System.Diagnostics.Process.Start("chmod", "+x \"" + Path.Combine(prog, "run.exe") + "\"").WaitForExit();
-            Machine.Ui(delegate
+            Machine.WithForm(delegate(MainForm f)
             {
-                using (MainForm f = new MainForm())
-                {
-                    f.Show();
-                    Machine.Call(f, "ShowPage", "sbx");
-                    ListView list = Machine.Get<ListView>(f, "sbxList");
-                    list.Items[0].Selected = true;
-                    Machine.Call(f, "RunSelectedSbx");
-                    Label msg = Machine.Get<Label>(f, "sbxMsg");
-                    Assert.True(Machine.Pump(delegate { return msg.Text.StartsWith("Запущено в песочнице"); }), msg.Text);
-                }
+                Machine.Call(f, "ShowPage", "sbx");
+                ListView list = Machine.Get<ListView>(f, "sbxList");
+                list.Items[0].Selected = true;
+                Machine.Call(f, "RunSelectedSbx");
+                Label msg = Machine.Get<Label>(f, "sbxMsg");
+                Assert.True(Machine.Pump(delegate { return msg.Text.StartsWith("Запущено в песочнице"); }), msg.Text);
             });
             Assert.EndsWith("SbieDll.dll", File.ReadAllText(ran).Trim());
             Sandbox.Clear();
@@ -96,17 +92,13 @@ namespace Vallalin.Tests
         public void SettingsRowOffersTheNewerReleaseAndTheBorderColourIsKept()
         {
             Machine.InstallSandboxie();
-            Machine.Ui(delegate
+            Machine.WithForm(delegate(MainForm f)
             {
-                using (MainForm f = new MainForm())
-                {
-                    f.Show();
-                    Machine.Call(f, "ShowSbieRow", new SbieRelease { Version = "1.15.0" });
-                    Assert.Equal("Обновить до 1.15.0", Machine.Get<FlatButton>(f, "sbxRowBtn").Text);
-                    Machine.Call(f, "ShowSbieRow", new SbieRelease { Version = "1.14.6" });
-                    Assert.Equal("Открыть", Machine.Get<FlatButton>(f, "sbxRowBtn").Text);
-                    Machine.Call(f, "SetSandboxBorderColor", System.Drawing.Color.FromArgb(0xDC, 0x32, 0x32));
-                }
+                Machine.Call(f, "ShowSbieRow", new SbieRelease { Version = "1.15.0" });
+                Assert.Equal("Обновить до 1.15.0", Machine.Get<FlatButton>(f, "sbxRowBtn").Text);
+                Machine.Call(f, "ShowSbieRow", new SbieRelease { Version = "1.14.6" });
+                Assert.Equal("Открыть", Machine.Get<FlatButton>(f, "sbxRowBtn").Text);
+                Machine.Call(f, "SetSandboxBorderColor", System.Drawing.Color.FromArgb(0xDC, 0x32, 0x32));
             });
             Assert.Equal("#DC3232", new Settings().Get("SbxBorderColor", ""));
         }

@@ -25,18 +25,14 @@ namespace Vallalin.Tests
         [Fact]
         public void MainFormBuildsEveryPageAndShowsHome()
         {
-            Machine.Ui(delegate
+            Machine.WithForm(delegate(MainForm f)
             {
-                using (MainForm f = new MainForm())
-                {
-                    f.Show();
-                    Dictionary<string, Control> pages = Machine.Get<Dictionary<string, Control>>(f, "pages");
-                    foreach (string k in new[] { "home", "scan", "update", "quarantine", "journal", "excl", "startup", "vt", "sbx", "clean", "settings" })
-                        Assert.True(pages.ContainsKey(k), k);
-                    Assert.Equal("home", Machine.Get<string>(f, "current"));
-                    Assert.True(pages["home"].Visible);
-                    Assert.False(pages["scan"].Visible);
-                }
+                Dictionary<string, Control> pages = Machine.Get<Dictionary<string, Control>>(f, "pages");
+                foreach (string k in new[] { "home", "scan", "update", "quarantine", "journal", "excl", "startup", "vt", "sbx", "clean", "settings" })
+                    Assert.True(pages.ContainsKey(k), k);
+                Assert.Equal("home", Machine.Get<string>(f, "current"));
+                Assert.True(pages["home"].Visible);
+                Assert.False(pages["scan"].Visible);
             });
         }
     }

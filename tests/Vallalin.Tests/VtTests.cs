@@ -13,28 +13,24 @@ namespace Vallalin.Tests
         {
             string file = Path.Combine(Machine.Root, "unknown-" + System.Guid.NewGuid().ToString("N") + ".txt");
             File.WriteAllText(file, System.Guid.NewGuid().ToString());
-            Machine.Ui(delegate
+            Machine.WithForm(delegate(MainForm f)
             {
-                using (MainForm f = new MainForm())
-                {
-                    f.Show();
-                    Machine.Call(f, "ShowPage", "vt");
-                    TextBox box = Machine.Get<TextBox>(f, "vtKeyBox");
-                    Label msg = Machine.Get<Label>(f, "vtMsg");
-                    box.Text = "abc def";
-                    Machine.Call(f, "SaveVtKey");
-                    Assert.StartsWith("Похоже, ключ скопирован не целиком", msg.Text);
-                    box.Text = " " + Machine.VtKey + " ";
-                    Machine.Call(f, "SaveVtKey");
-                    Assert.Equal("", box.Text);
-                    Assert.True(Integration.VtMenu);
-                    Machine.Call(f, "HashFile", file);
-                    Banner b = Machine.Get<Banner>(f, "vtBanner");
-                    Assert.True(Machine.Pump(delegate { return b.Visible; }));
-                    Assert.Equal(3, b.State);
-                    Assert.True(Machine.Get<FlatButton>(f, "vtUpload").Visible);
-                    Assert.Equal(Sandbox.Sha256(file), Machine.Get<string>(f, "vtHash"));
-                }
+                Machine.Call(f, "ShowPage", "vt");
+                TextBox box = Machine.Get<TextBox>(f, "vtKeyBox");
+                Label msg = Machine.Get<Label>(f, "vtMsg");
+                box.Text = "abc def";
+                Machine.Call(f, "SaveVtKey");
+                Assert.StartsWith("Похоже, ключ скопирован не целиком", msg.Text);
+                box.Text = " " + Machine.VtKey + " ";
+                Machine.Call(f, "SaveVtKey");
+                Assert.Equal("", box.Text);
+                Assert.True(Integration.VtMenu);
+                Machine.Call(f, "HashFile", file);
+                Banner b = Machine.Get<Banner>(f, "vtBanner");
+                Assert.True(Machine.Pump(delegate { return b.Visible; }));
+                Assert.Equal(3, b.State);
+                Assert.True(Machine.Get<FlatButton>(f, "vtUpload").Visible);
+                Assert.Equal(Sandbox.Sha256(file), Machine.Get<string>(f, "vtHash"));
             });
         }
 
