@@ -266,7 +266,7 @@ namespace Vallalin
             using (RegistryKey key = Registry.LocalMachine.CreateSubKey(UninstallKey))
             {
                 key.SetValue("DisplayName", "Дозор");
-                key.SetValue("DisplayVersion", "1.0.1");
+                key.SetValue("DisplayVersion", MainForm.Version);
                 key.SetValue("Publisher", "Дозор");
                 key.SetValue("DisplayIcon", "\"" + InstalledExe + "\",0");
                 key.SetValue("InstallLocation", InstallDir);
@@ -427,7 +427,7 @@ namespace Vallalin
             {
                 Directory.CreateDirectory(Settings.Dir);
                 File.AppendAllText(Path.Combine(Settings.Dir, "errors.log"),
-                    DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "  v1.0.1\r\n" +
+                    DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "  v" + MainForm.Version + "\r\n" +
                     ex + "\r\n\r\n", Encoding.UTF8);
             }
             catch { }

@@ -115,7 +115,7 @@ namespace Vallalin
   static string Get(string url,out int http)
   {
    HttpWebRequest req=(HttpWebRequest)WebRequest.Create(url);
-   req.UserAgent="Vallalin/1.0.1";req.Timeout=20000;req.Accept="application/vnd.github+json";
+   req.UserAgent="Vallalin/"+MainForm.Version;req.Timeout=20000;req.Accept="application/vnd.github+json";
    try{using(HttpWebResponse r=(HttpWebResponse)req.GetResponse()) using(StreamReader sr=new StreamReader(r.GetResponseStream(),Encoding.UTF8)){http=(int)r.StatusCode;return sr.ReadToEnd();}}
    catch(WebException e){HttpWebResponse r=e.Response as HttpWebResponse;http=r!=null?(int)r.StatusCode:0;return e.Message;}
   }
@@ -186,7 +186,7 @@ namespace Vallalin
    {
     Directory.CreateDirectory(dir);
     HttpWebRequest req=(HttpWebRequest)WebRequest.Create(r.Url);
-    req.UserAgent="Vallalin/1.0.1";req.Timeout=30000;req.ReadWriteTimeout=60000;
+    req.UserAgent="Vallalin/"+MainForm.Version;req.Timeout=30000;req.ReadWriteTimeout=60000;
     using(HttpWebResponse resp=(HttpWebResponse)req.GetResponse())
     using(Stream s=resp.GetResponseStream())
     using(FileStream fs=File.Create(file))

@@ -51,7 +51,7 @@ namespace Vallalin {
                 // cache-bust — чтобы не вернулся закэшированный старый файл
                 var req = (HttpWebRequest)WebRequest.Create(BaseUrl + "version.json?t=" + DateTime.UtcNow.Ticks);
                 req.Timeout   = 15000;
-                req.UserAgent = "Vallalin/1.0.1";
+                req.UserAgent = "Vallalin/" + MainForm.Version;
                 using (var resp = (HttpWebResponse)req.GetResponse())
                 using (var sr   = new StreamReader(resp.GetResponseStream(), System.Text.Encoding.UTF8))
                     json = sr.ReadToEnd();
@@ -78,9 +78,7 @@ namespace Vallalin {
                     error = "Файл обновления описан неверно";
                     return null;
                 }
-                // The installed version is written inline and matches the user agent strings; all
-                // of them must carry the same number.
-                return IsNewer(u.Version, "1.0.1") ? u : null;
+                return IsNewer(u.Version, MainForm.Version) ? u : null;
             } catch (WebException ex) {
                 // version.json на сервере ещё не залит — это не ошибка, а «пока тихо»
                 var resp = ex.Response as HttpWebResponse;
@@ -130,7 +128,7 @@ namespace Vallalin {
                 var req = (HttpWebRequest)WebRequest.Create(u.Url);
                 req.Timeout           = 30000;
                 req.ReadWriteTimeout  = 60000;
-                req.UserAgent         = "Vallalin/1.0.1";
+                req.UserAgent         = "Vallalin/" + MainForm.Version;
                 using (var resp = (HttpWebResponse)req.GetResponse())
                 using (var src = resp.GetResponseStream())
                 using (var dst = File.Create(file)) {

@@ -58,7 +58,7 @@ namespace Vallalin {
             // Ошибку ловим: это статический конструктор, исключение отсюда
             // сломало бы любое обращение к классу. Если TLS 1.3 система
             // не знает, включаем хотя бы TLS 1.2.
-            try { ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12 | (SecurityProtocolType)12288; }
+            try { ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13; }
             catch { ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12; }
         }
 
@@ -112,7 +112,7 @@ namespace Vallalin {
             r.Timeout = 30000;
             r.ReadWriteTimeout = 60000;
             r.Accept = "application/json";
-            r.UserAgent = "Vallalin/1.0.1";
+            r.UserAgent = "Vallalin/" + MainForm.Version;
             return r;
         }
 
