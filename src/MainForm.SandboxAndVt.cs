@@ -207,7 +207,7 @@ namespace Vallalin
             // without recreating the border window.
             sbxBorderWin = new SandboxBorder(SandboxBorderColor()) { Enabled2 = delegate { return cfg.GetB("SbxBorder", true); } };
             // Reading Handle creates the window's handle before tracking starts.
-            var _h = sbxBorderWin.Handle;
+            _ = sbxBorderWin.Handle;
             sbxBorderWin.StartTracking();
         }
 

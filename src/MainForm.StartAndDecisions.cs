@@ -57,12 +57,9 @@ namespace Vallalin
             poll = new System.Threading.Timer(delegate { PollDetections(); }, null, 0, 15000);
             StartEventWatch();
             StartCfaWatch();
-            System.Threading.Timer tk = null;
-            tk = new System.Threading.Timer(delegate { RefreshStatusAsync(); }, null, 60000, 60000);
-            // The timer is also kept in statusTimer, which keeps it reachable after Start returns.
-            // Its first tick comes after 60 s.
-            GC.KeepAlive(tk);
-            statusTimer = tk;
+            // Kept in statusTimer, so it stays reachable after Start returns. Its first tick comes
+            // after 60 s.
+            statusTimer = new System.Threading.Timer(delegate { RefreshStatusAsync(); }, null, 60000, 60000);
 
             if (show) ShowMain();
             if (scan != null)

@@ -273,9 +273,8 @@ namespace Vallalin
                 foreach (string f in files) StartScan(3, f);
             };
             // Reading Handle forces the window handle to be created here rather than on first
-            // show, so the form can receive window messages while it is still hidden. The GetType
-            // result is discarded.
-            Handle.GetType();
+            // show, so the form can receive window messages while it is still hidden.
+            _ = Handle;
         }
 
         private void BuildSide()
