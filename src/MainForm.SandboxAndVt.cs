@@ -350,7 +350,7 @@ namespace Vallalin
                 // New sandboxed processes are found by difference against this snapshot, taken
                 // before the launch, so programs already running in the box are never counted as
                 // the one just started.
-                var before = new System.Collections.Generic.HashSet<int>(Sandbox.SandboxedIds(true));
+                var before = new HashSet<int>(Sandbox.SandboxedIds(true));
                 string err = null;
                 try { Sandbox.RunSandboxed(path); }
                 catch (Exception e) { err = e.Message; }
@@ -375,12 +375,12 @@ namespace Vallalin
                 // right after launch" message is shown.
                 for (int i = 0; i < 8 && !found; i++)
                 {
-                    System.Threading.Thread.Sleep(1000);
+                    Thread.Sleep(1000);
                     foreach (int p in Sandbox.SandboxedIds(true)) if (!before.Contains(p)) { found = true; break; }
                 }
                 // Waits only when a new process was seen, giving it time to open a window before
                 // the second check.
-                if (found) System.Threading.Thread.Sleep(3000); // дать новому процессу раскрыть окно
+                if (found) Thread.Sleep(3000); // дать новому процессу раскрыть окно
                 // Ещё раз — уже после того как окно могло появиться: программа
                 // могла открыться и сразу закрыться.
                 bool still = false;

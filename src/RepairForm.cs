@@ -14,7 +14,7 @@ namespace Vallalin {
         private bool busy;
         public bool Changed; // были ли внесены изменения
         public HealthReport Preset; // уже есть готовая проверка — не гоняем повторно
-        public Func<System.Collections.Generic.ICollection<string>> InstallPaths; // известные установки Vallalin
+        public Func<ICollection<string>> InstallPaths; // известные установки Vallalin
         public Action OpenExclusions; // перейти к списку исключений
         private List<Excl> excl;
         private string exclErr;
@@ -25,7 +25,7 @@ namespace Vallalin {
             List<string> res = new List<string>();
             if (excl == null) return res;
             // The installs provider is optional, and null is passed on when none is set.
-            System.Collections.Generic.ICollection<string> known = InstallPaths != null ? InstallPaths() : null;
+            ICollection<string> known = InstallPaths != null ? InstallPaths() : null;
             foreach (Excl x in excl) {
                 string why = Guard.ExclReason(x, known);
                 // Extension entries are shown as masks, so ".exe" and "exe" both read "*.exe".

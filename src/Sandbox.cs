@@ -590,7 +590,7 @@ namespace Vallalin
   /* процесс в песочнице: спрашиваем саму Sandboxie через SbieDll, а если не вышло —
      ищем SbieDll.dll среди модулей процесса */
   [DllImport("kernel32.dll",CharSet=CharSet.Unicode)]static extern IntPtr LoadLibrary(string path);
-  [DllImport("SbieDll.dll",CharSet=CharSet.Unicode)]static extern int SbieApi_QueryProcess(IntPtr pid,System.Text.StringBuilder box,System.Text.StringBuilder image,System.Text.StringBuilder sid,out uint session);
+  [DllImport("SbieDll.dll",CharSet=CharSet.Unicode)]static extern int SbieApi_QueryProcess(IntPtr pid,StringBuilder box,StringBuilder image,StringBuilder sid,out uint session);
   public static bool IsSandboxedPid(int pid)
   {
    // Loading SbieDll.dll by full path means the DllImport below, which names only the file, binds
@@ -601,9 +601,9 @@ namespace Vallalin
    {
     try
     {
-     System.Text.StringBuilder box=new System.Text.StringBuilder(64);
-     System.Text.StringBuilder image=new System.Text.StringBuilder(128);
-     System.Text.StringBuilder sid=new System.Text.StringBuilder(128);
+     StringBuilder box=new StringBuilder(64);
+     StringBuilder image=new StringBuilder(128);
+     StringBuilder sid=new StringBuilder(128);
      uint session;
      // Success with a non-empty box name means the process is in a box.
      return SbieApi_QueryProcess(new IntPtr(pid),box,image,sid,out session)==0&&box.Length>0;
