@@ -15,11 +15,11 @@ namespace Vallalin {
   /// <summary>
   /// True when any check above level 0 asks for this fix.
   /// </summary>
-  public bool Need(string fix){ foreach(HealthCheck c in Checks) if(c.Level>0 && c.Fix==fix) return true; return false; }
+  public bool Need(string fix){ foreach(HealthCheck c in Checks) if(c.Level>HealthLevel.OK && c.Fix==fix) return true; return false; }
   /// <summary>
   /// With no checks this is 0.
   /// </summary>
-  public int Worst { get{ int m=0; foreach(HealthCheck c in Checks) m=Math.Max(m,c.Level); return m; } }
+  public int Worst { get{ int m=HealthLevel.OK; foreach(HealthCheck c in Checks) m=Math.Max(m,c.Level); return m; } }
   public List<HealthCheck> Checks=new List<HealthCheck>();
   public string OtherAv="";
  }

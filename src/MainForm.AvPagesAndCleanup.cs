@@ -610,7 +610,7 @@ namespace Vallalin
                         UpdateCleanTotal();
                         if (r == null) { cleanBanner.Set(2, "Очистка браузеров не удалась", err); cleanBanner.Visible = true; return; }
                         // The banner is shown as a warning when any file was skipped.
-                        cleanBanner.Set(r.Skipped > 0 ? 1 : 0, "Браузеры очищены" + (passwords ? " вместе с паролями" : ""),
+                        cleanBanner.Set(r.Skipped > 0 ? Banner.Warn : 0, "Браузеры очищены" + (passwords ? " вместе с паролями" : ""),
                             "Удалено файлов: " + r.Deleted.ToString("N0") + ", освобождено " + SizeText(r.Freed)
                             + (r.Skipped > 0 ? ". Часть файлов была занята — закройте все окна браузеров и повторите" : "") + ".");
                         cleanBanner.Visible = true;

@@ -382,14 +382,14 @@ namespace Vallalin
             if (cfg.Get("InstallModeUntil", "") != "" && st != null)
             {
                 if (!InstallModeActive(out until)) { ApplyStatus(st); Balloon("Режим установки выключен", "Временные папки снова проверяются.", ToolTipIcon.Info, "home"); }
-                else if (current == "home" && homeBanner.State == 1 && cfg.Get("PauseUntil", "") == "") homeBanner.Set(1, "Режим установки", InstallModeSub(until));
+                else if (current == "home" && homeBanner.State == Banner.Warn && cfg.Get("PauseUntil", "") == "") homeBanner.Set(Banner.Warn, "Режим установки", InstallModeSub(until));
             }
             // пауза: когда срок вышел, обновляем статус, иначе показываем оставшееся время
             if (cfg.Get("PauseUntil", "") != "" && st != null && scanJob == null)
             {
                 string left;
                 if (!PauseActive(st.RealTime, out left)) { RefreshStatusAsync(); return; }
-                if (current == "home" && homeBanner.State == 1) homeBanner.Set(1, "Защита приостановлена вами", "Постоянная защита выключена, " + left + ". Включится сама или кнопкой «Включить защиту сейчас».");
+                if (current == "home" && homeBanner.State == Banner.Warn) homeBanner.Set(Banner.Warn, "Защита приостановлена вами", "Постоянная защита выключена, " + left + ". Включится сама или кнопкой «Включить защиту сейчас».");
             }
         }
 

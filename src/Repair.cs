@@ -178,7 +178,7 @@ namespace Vallalin
             c.Level = level;
             c.Detail = detail;
             // Passing checks (level 0) never carry a fix code.
-            c.Fix = level > 0 ? fix : "";
+            c.Fix = level > HealthLevel.OK ? fix : "";
             r.Checks.Add(c);
             return c;
         }
@@ -193,22 +193,22 @@ namespace Vallalin
             // only if s or s.OtherAv is null.
             r.OtherAv = s != null && s.OtherAv != null ? s.OtherAv : OtherAntivirus();
             bool otherAv = r.OtherAv != "";
-            if (otherAv) Add(r, "Другой антивирус", 0, "Компьютер защищает " + r.OtherAv + ". Встроенная защита Windows в это время уступает ему место, чтобы два антивируса не мешали друг другу, — это нормально.", "");
+            if (otherAv) Add(r, "Другой антивирус", HealthLevel.OK, "Компьютер защищает " + r.OtherAv + ". Встроенная защита Windows в это время уступает ему место, чтобы два антивируса не мешали друг другу, — это нормально.", "");
 
             bool filesOk = EngineFilesPresent();
-            Add(r, "Файлы защиты Windows", filesOk ? 0 : 2, filesOk ? "На месте" : "Удалены — вероятно, программой для «облегчения» Windows. Вернуть их может только восстановление файлов Windows.", "deep");
+            Add(r, "Файлы защиты Windows", filesOk ? HealthLevel.OK : HealthLevel.Error, filesOk ? "На месте" : "Удалены — вероятно, программой для «облегчения» Windows. Вернуть их может только восстановление файлов Windows.", "deep");
 
             // службу отсутствующей программой переустановить нельзя — пугать «отключена» неверно
             int winDefStart = ServiceStart("WinDefend");
             // The WMI query is skipped when the service key is absent.
             bool winDefRunning = winDefStart >= 0 && ServiceRunning("WinDefend");
             if (winDefStart < 0)
-                Add(r, "Служба защиты", 2, "Удалена из системы. Вернуть её может только восстановление файлов Windows.", "deep");
+                Add(r, "Служба защиты", HealthLevel.Error, "Удалена из системы. Вернуть её может только восстановление файлов Windows.", "deep");
             else if (winDefStart == 4)
-                Add(r, "Служба защиты", otherAv ? 1 : 2, "Отключена — защита не запускается вместе с Windows.", "auto");
+                Add(r, "Служба защиты", otherAv ? HealthLevel.Warn : HealthLevel.Error, "Отключена — защита не запускается вместе с Windows.", "auto");
             else if (!winDefRunning && !otherAv)
-                Add(r, "Служба защиты", 2, "Не запущена.", "auto");
-            else Add(r, "Служба защиты", 0, winDefRunning ? "Работает" : "Не запущена — пока работает другой антивирус, так бывает", "");
+                Add(r, "Служба защиты", HealthLevel.Error, "Не запущена.", "auto");
+            else Add(r, "Служба защиты", HealthLevel.OK, winDefRunning ? "Работает" : "Не запущена — пока работает другой антивирус, так бывает", "");
 
             List<string> off = new List<string>();
             foreach (object[] svc in Services)
@@ -217,13 +217,13 @@ namespace Vallalin
                 // WinDefend is excluded because it has its own check above.
                 if (nm != "WinDefend" && ServiceStart(nm) == 4) off.Add(nm);
             }
-            if (off.Count > 0) Add(r, "Вспомогательные службы защиты", 1, "Отключены: " + string.Join(", ", off.ToArray()) + ".", "auto");
+            if (off.Count > 0) Add(r, "Вспомогательные службы защиты", HealthLevel.Warn, "Отключены: " + string.Join(", ", off.ToArray()) + ".", "auto");
 
             List<string> pols = FoundPolicies();
-            Add(r, "Запреты в политиках Windows", pols.Count == 0 ? 0 : (otherAv ? 1 : 2), pols.Count == 0 ? "Нет" : "Защиту выключают настройки политик (" + string.Join(", ", pols.ToArray()) + "). Так делают программы-«твикеры» и некоторые вирусы.", "auto");
+            Add(r, "Запреты в политиках Windows", pols.Count == 0 ? HealthLevel.OK : (otherAv ? HealthLevel.Warn : HealthLevel.Error), pols.Count == 0 ? "Нет" : "Защиту выключают настройки политик (" + string.Join(", ", pols.ToArray()) + "). Так делают программы-«твикеры» и некоторые вирусы.", "auto");
 
             List<string> hijacks = FoundHijacks();
-            Add(r, "Подмена запуска защиты", hijacks.Count == 0 ? 0 : 2, hijacks.Count == 0 ? "Нет" : "Запуск подменён через реестр (" + string.Join(", ", hijacks.ToArray()) + ") — так защиту блокируют вирусы.", "auto");
+            Add(r, "Подмена запуска защиты", hijacks.Count == 0 ? HealthLevel.OK : HealthLevel.Error, hijacks.Count == 0 ? "Нет" : "Запуск подменён через реестр (" + string.Join(", ", hijacks.ToArray()) + ") — так защиту блокируют вирусы.", "auto");
 
             // Live-status checks run only when engine files and the service key exist and a status
             // is supplied. With another antivirus present, no real-time checks are added.
@@ -232,23 +232,23 @@ namespace Vallalin
                 // Reported only without another antivirus, because then a silent service is an
                 // error.
                 if (!s.Ok && !otherAv)
-                    Add(r, "Связь со службой защиты", 2, "Служба не отвечает" + (string.IsNullOrEmpty(s.Error) ? "." : ": " + s.Error), "auto");
+                    Add(r, "Связь со службой защиты", HealthLevel.Error, "Служба не отвечает" + (string.IsNullOrEmpty(s.Error) ? "." : ": " + s.Error), "auto");
                 else if (s.Ok && !otherAv)
                 {
                     // A user pause is a level-1 finding with no fix, since a timer resumes it.
-                    if (pausedByUser) Add(r, "Постоянная защита", 1, "Приостановлена вами — включится сама по таймеру.", "");
-                    else Add(r, "Постоянная защита", s.AvEnabled && s.RealTime ? 0 : 2, s.AvEnabled && s.RealTime ? "Включена" : "Выключена — файлы не проверяются при открытии.", "auto");
-                    if (!s.Behavior) Add(r, "Слежение за поведением программ", 1, "Выключено", "auto");
-                    if (!s.Ioav) Add(r, "Проверка скачанных файлов", 1, "Выключена", "auto");
+                    if (pausedByUser) Add(r, "Постоянная защита", HealthLevel.Warn, "Приостановлена вами — включится сама по таймеру.", "");
+                    else Add(r, "Постоянная защита", s.AvEnabled && s.RealTime ? HealthLevel.OK : HealthLevel.Error, s.AvEnabled && s.RealTime ? "Включена" : "Выключена — файлы не проверяются при открытии.", "auto");
+                    if (!s.Behavior) Add(r, "Слежение за поведением программ", HealthLevel.Warn, "Выключено", "auto");
+                    if (!s.Ioav) Add(r, "Проверка скачанных файлов", HealthLevel.Warn, "Выключена", "auto");
                     // An empty RunningMode is treated as unknown and not reported.
                     if (s.RunningMode != "" && s.RunningMode != "Normal")
-                        Add(r, "Режим работы защиты", 2, "Неполный (" + s.RunningMode + "), хотя другого антивируса нет.", "auto");
+                        Add(r, "Режим работы защиты", HealthLevel.Error, "Неполный (" + s.RunningMode + "), хотя другого антивируса нет.", "auto");
                     // 7 days or older flags the report so the repair step can be asked to update
                     // signatures.
-                    if (s.SigAgeDays >= 7) { Add(r, "Базы", 1, "Не обновлялись " + s.SigAgeDays + " дн.", "auto"); r.UpdateBases = true; }
+                    if (s.SigAgeDays >= 7) { Add(r, "Базы", HealthLevel.Warn, "Не обновлялись " + s.SigAgeDays + " дн.", "auto"); r.UpdateBases = true; }
                     // Tamper protection gets the "manual" fix code. The repair step never changes
                     // it.
-                    Add(r, "Защита от отключения вирусами", s.Tamper ? 0 : 1, s.Tamper ? "Включена" : "Выключена. Windows разрешает включить её только вручную: «Безопасность Windows» → Защита от вирусов и угроз → Управление настройками → Защита от подделки.", "manual");
+                    Add(r, "Защита от отключения вирусами", s.Tamper ? HealthLevel.OK : HealthLevel.Warn, s.Tamper ? "Включена" : "Выключена. Windows разрешает включить её только вручную: «Безопасность Windows» → Защита от вирусов и угроз → Управление настройками → Защита от подделки.", "manual");
                 }
             }
             return r;
@@ -260,10 +260,10 @@ namespace Vallalin
         public static HealthReport DemoBroken()
         {
             HealthReport r = new HealthReport();
-            Add(r, "Файлы защиты Windows", 2, "Удалены — вероятно, программой для «облегчения» Windows. Вернуть их может только восстановление файлов Windows.", "deep");
-            Add(r, "Служба защиты", 2, "Отключена — защита не запускается вместе с Windows.", "auto");
-            Add(r, "Запреты в политиках Windows", 2, "Защиту выключают настройки политик (DisableAntiSpyware, DisableRealtimeMonitoring). Так делают программы-«твикеры» и некоторые вирусы.", "auto");
-            Add(r, "Подмена запуска защиты", 2, "Запуск подменён через реестр (MsMpEng.exe) — так защиту блокируют вирусы.", "auto");
+            Add(r, "Файлы защиты Windows", HealthLevel.Error, "Удалены — вероятно, программой для «облегчения» Windows. Вернуть их может только восстановление файлов Windows.", "deep");
+            Add(r, "Служба защиты", HealthLevel.Error, "Отключена — защита не запускается вместе с Windows.", "auto");
+            Add(r, "Запреты в политиках Windows", HealthLevel.Error, "Защиту выключают настройки политик (DisableAntiSpyware, DisableRealtimeMonitoring). Так делают программы-«твикеры» и некоторые вирусы.", "auto");
+            Add(r, "Подмена запуска защиты", HealthLevel.Error, "Запуск подменён через реестр (MsMpEng.exe) — так защиту блокируют вирусы.", "auto");
             return r;
         }
 
@@ -392,7 +392,7 @@ namespace Vallalin
                 dynamic ts = Activator.CreateInstance(Type.GetTypeFromProgID("Schedule.Service"));
                 ts.Connect();
                 // Deleted by name. A missing task or scheduler error is ignored.
-                ts.GetFolder("\\").DeleteTask("Vallalin_ResumeProtection", 0);
+                ts.GetFolder("\\").DeleteTask(AdminOps.ResumeTask, 0);
             }
             catch { }
 
