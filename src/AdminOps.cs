@@ -11,7 +11,7 @@ namespace Vallalin
     /// </summary>
     internal static class AdminOps
     {
-        private const string ResumeTask = "Vallalin_ResumeProtection";
+        public const string ResumeTask = "Vallalin_ResumeProtection";
 
         /// <summary>Выполняет глагол; false и err, если он не удался.</summary>
         public static bool Run(string[] args, TextWriter output, out string err)

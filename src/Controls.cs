@@ -10,7 +10,7 @@ namespace Vallalin
     {
         public static readonly Color[] Presets =
         {
-            Color.FromArgb(0x22, 0x9A, 0x56), // Vallalin Green
+            Theme.Green,
             Color.FromArgb(0x00, 0xA0, 0xF0),
             Color.FromArgb(0xF5, 0x8C, 0x14),
             Color.FromArgb(0xDC, 0x32, 0x32),

@@ -15,11 +15,8 @@ namespace Vallalin
     {
         public const string Version = "1.0.1";
         private const string TempExclText = "Временное исключение ставится само, когда файл восстанавливают из карантина, и снимается примерно через 2 суток. Убрать его раньше Windows не позволяет — даже администратору.";
-        /// <summary>
-        /// These are the Win32 values written in decimal. 537 is 0x0219 and 32768 is 0x8000.
-        /// </summary>
-        private const int WM_DEVICECHANGE = 537;
-        private const int DBT_DEVICEARRIVAL = 32768;
+        private const int WM_DEVICECHANGE = 0x0219;
+        private const int DBT_DEVICEARRIVAL = 0x8000;
         private const int DBT_DEVTYP_VOLUME = 2;
         private const string OnlySubDefault = "Скрывает стандартный значок и уведомления защиты Windows — вы видите только Дозор";
         private const string PuaSub = "Блокирует рекламные «оптимизаторы», тулбары и установщики, которые ставят лишнее";

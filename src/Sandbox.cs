@@ -364,7 +364,7 @@ namespace Vallalin
 
   public static void AdminSetDownloadsBox(bool on)
   {
-   if(on)Run(SbieIni,"set GlobalSettings MarkOfTheWebBox DefaultBox",30000);
+   if(on)Run(SbieIni,"set GlobalSettings MarkOfTheWebBox "+Box,30000);
    else
    {
     // Each stored value is deleted by its exact text, quoted as one argument.
@@ -467,7 +467,7 @@ namespace Vallalin
   public static void AdminSetBorder(bool on)
   {
    // Only the part after the comma changes; the colour stays the same.
-   Run(SbieIni,"set DefaultBox BorderColor \"#00FFFF,"+(on?"ttl":"off")+"\"",30000);
+   Run(SbieIni,"set "+Box+" BorderColor \"#00FFFF,"+(on?"ttl":"off")+"\"",30000);
    /* Sandboxie.ini прочитан один раз при старте — без перезагрузки песочница рамку не подхватывает */
    Run(StartExe,"/reload",30000);
   }
