@@ -227,9 +227,9 @@ namespace Vallalin
                     var fi = new FileInfo(Path.Combine(p.Profile, f));
                     if (fi.Exists) DeleteFile(fi, r);
                 }
-                foreach (var d0 in dirs)
+                foreach (var sub in dirs)
                 {
-                    var d = Path.Combine(p.Profile, d0);
+                    var d = Path.Combine(p.Profile, sub);
                     // A storage folder that is a link, or whose attributes cannot be read, is
                     // skipped whole.
                     if (!Directory.Exists(d) || IsLink(d)) continue;

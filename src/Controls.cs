@@ -359,9 +359,9 @@ namespace Vallalin
             if (!t.Enabled) return;
             float seg = Width * 0.28f;
             float x = pos * Width - seg / 2;
-            RectangleF seg2 = new RectangleF(x, 0, seg, Height - 1);
+            RectangleF segment = new RectangleF(x, 0, seg, Height - 1);
             // рисуем только то, что уже попало в видимую полосу
-            RectangleF vis = RectangleF.Intersect(seg2, rect);
+            RectangleF vis = RectangleF.Intersect(segment, rect);
             // Slivers 2 px wide or less are skipped.
             if (vis.Width <= 2) return;
             // The radius is capped by the clipped width so a narrow piece still forms a valid

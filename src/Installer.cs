@@ -284,25 +284,25 @@ namespace Vallalin
             {
                 Directory.CreateDirectory(StartMenuDir);
                 dynamic shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell"));
-                dynamic ls = shell.CreateShortcut(Path.Combine(StartMenuDir, "Дозор.lnk"));
-                ls.TargetPath = InstalledExe;
-                ls.WorkingDirectory = InstallDir;
-                ls.Description = "Дозор — антивирусная защита";
-                ls.IconLocation = InstalledExe + ",0";
-                ls.Save();
+                dynamic appLink = shell.CreateShortcut(Path.Combine(StartMenuDir, "Дозор.lnk"));
+                appLink.TargetPath = InstalledExe;
+                appLink.WorkingDirectory = InstallDir;
+                appLink.Description = "Дозор — антивирусная защита";
+                appLink.IconLocation = InstalledExe + ",0";
+                appLink.Save();
 
                 // Ярлык удаления — с красным значком, если его удалось сохранить.
-                string uz = Path.Combine(InstallDir, "uninstall.ico");
-                // If the icon cannot be written, uz becomes null and the shortcut falls back to
-                // the program's own icon.
-                try { Icons.SaveIco(uz, Theme.Red, 3); }
-                catch { uz = null; }
-                dynamic lu = shell.CreateShortcut(Path.Combine(StartMenuDir, "Удалить Дозор.lnk"));
-                lu.TargetPath = UninstallExe;
-                lu.WorkingDirectory = InstallDir;
-                lu.Description = "Удалить Дозор с компьютера";
-                lu.IconLocation = (uz ?? InstalledExe) + ",0";
-                lu.Save();
+                string uninstallIcon = Path.Combine(InstallDir, "uninstall.ico");
+                // If the icon cannot be written, uninstallIcon becomes null and the shortcut falls
+                // back to the program's own icon.
+                try { Icons.SaveIco(uninstallIcon, Theme.Red, 3); }
+                catch { uninstallIcon = null; }
+                dynamic uninstallLink = shell.CreateShortcut(Path.Combine(StartMenuDir, "Удалить Дозор.lnk"));
+                uninstallLink.TargetPath = UninstallExe;
+                uninstallLink.WorkingDirectory = InstallDir;
+                uninstallLink.Description = "Удалить Дозор с компьютера";
+                uninstallLink.IconLocation = (uninstallIcon ?? InstalledExe) + ",0";
+                uninstallLink.Save();
             }
             catch { }
 

@@ -23,14 +23,14 @@ namespace Vallalin
             bool adminNeeded = selected.Exists(delegate(CleanCategory c) { return c.Admin; });
             var names = string.Join("\n", selected.ConvertAll<string>(delegate(CleanCategory c) { return "• " + c.Title; }).ToArray());
             // "No" is the default button because the deletion can't be undone.
-            var ok = MessageBox.Show(this,
+            var answer = MessageBox.Show(this,
                 "Удалить без возможности восстановить:\n\n" + names
                 + "\n\nПримерно " + SizeText(size) + (more ? " и больше" : "") + "."
                 + (selected.Exists(delegate(CleanCategory c) { return c.Key == "recycle"; }) ? "\n\nКорзина будет очищена полностью." : "")
                 + (selected.Exists(delegate(CleanCategory c) { return c.Key == "winold"; }) ? "\n\nПосле удаления Windows.old вернуться к прежней версии Windows будет нельзя." : "")
                 + (adminNeeded ? "\n\nWindows попросит права администратора." : ""),
                 "Очистка диска", MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2);
-            if (ok != DialogResult.Yes) return;
+            if (answer != DialogResult.Yes) return;
 
             cleanBusy = true;
             cleanAnalyze.Enabled = false;
@@ -62,8 +62,8 @@ namespace Vallalin
                     // All admin categories go in one elevated call, "clean" followed by their
                     // keys, so Windows prompts once. On failure `err` ends up in the result banner
                     // and only the user-level totals are reported.
-                    bool ok2 = Defender.RunAdmin(out o, out err, args.ToArray());
-                    if (ok2)
+                    bool ok = Defender.RunAdmin(out o, out err, args.ToArray());
+                    if (ok)
                         foreach (string ln in o.Split('\n'))
                         {
                             string[] p = ln.Trim().Split('|');
@@ -195,7 +195,7 @@ namespace Vallalin
         {
             if (sbxColorRow == null) return;
             // The default `true` must match the defaults used when loading the switch and in the
-            // border's Enabled2 callback. Otherwise the row, the switch and the border disagree on
+            // border's ShowBorder callback. Otherwise the row, the switch and the border disagree on
             // a fresh setup.
             sbxColorRow.Hidden = !cfg.GetB("SbxBorder", true);
             sbxCard.Relayout();
@@ -203,9 +203,9 @@ namespace Vallalin
 
         void StartSandboxBorder()
         {
-            // Enabled2 reads the setting on every call, so turning the switch off takes effect
+            // ShowBorder reads the setting on every call, so turning the switch off takes effect
             // without recreating the border window.
-            sbxBorderWin = new SandboxBorder(SandboxBorderColor()) { Enabled2 = delegate { return cfg.GetB("SbxBorder", true); } };
+            sbxBorderWin = new SandboxBorder(SandboxBorderColor()) { ShowBorder = delegate { return cfg.GetB("SbxBorder", true); } };
             // Reading Handle creates the window's handle before tracking starts.
             _ = sbxBorderWin.Handle;
             sbxBorderWin.StartTracking();
@@ -492,7 +492,7 @@ namespace Vallalin
                     {
                         sbxBusy = false; sbxInstall.Enabled = true;
                         if (sbxRowBtn != null) sbxRowBtn.Enabled = true;
-                        pendingSbie = null; SyncVtMenu();
+                        pendingSbie = null; SyncFileMenu();
                         if (ok)
                         {
                             sbxMsg.ForeColor = Theme.Green;
@@ -611,7 +611,7 @@ namespace Vallalin
             vtKeyBox.Text = ""; vtKeyEdit.Visible = false; vtKeyDone.Visible = true;
             vtMsg.ForeColor = Theme.Muted;
             vtMsg.Text = "Ключ сохранён. Теперь в меню файлов есть пункт «Проверить в VirusTotal».";
-            SyncVtMenu();
+            SyncFileMenu();
             // A file hashed before the key was saved is looked up right away.
             if (vtHash != null) QueryVt();   // если файл уже выбран — сразу спросить
         }
@@ -645,7 +645,7 @@ namespace Vallalin
         }
 
         // Пункты меню файлов следуют состоянию: VirusTotal — пока сохранён ключ, песочница — пока она установлена.
-        void SyncVtMenu()
+        void SyncFileMenu()
         {
             try { Integration.VtMenu = VtKey() != ""; } catch (Exception e) { Installer.LogError(e); }
             try { Integration.SbMenu = Sandbox.Installed; } catch (Exception e) { Installer.LogError(e); }

@@ -28,7 +28,7 @@ namespace Vallalin
             Safe.Run(delegate { CleanUpdateLeftovers(); });
             Integration.Refresh();
             LoadSettings();
-            SyncVtMenu();
+            SyncFileMenu();
             try { StartSandboxBorder(); } catch (Exception e) { Installer.LogError(e); }    // фоновый слой, не должен мешать запуску
             DetectIntro();
 

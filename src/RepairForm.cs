@@ -169,9 +169,9 @@ namespace Vallalin {
                 bc.Click += delegate { Rediagnose(""); };
                 row.Add(bc);
             }
-            FlatButton bx2 = new FlatButton("Закрыть", true);
-            bx2.Click += delegate { Close(); };
-            row.Add(bx2);
+            FlatButton bclose = new FlatButton("Закрыть", true);
+            bclose.Click += delegate { Close(); };
+            row.Add(bclose);
 
             // row[0] always exists because Close is always added. A button wraps only when it
             // overflows and is not first on its line, so an over-wide button still gets placed.

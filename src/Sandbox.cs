@@ -412,10 +412,10 @@ namespace Vallalin
    }catch{}
 
    /* автозапуск из ключей Run пользователя и машины */
-   foreach(RegistryKey base2 in new RegistryKey[]{Registry.CurrentUser,Registry.LocalMachine})
+   foreach(RegistryKey hive in new RegistryKey[]{Registry.CurrentUser,Registry.LocalMachine})
    try
    {
-    using(RegistryKey run=base2.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run",true))
+    using(RegistryKey run=hive.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run",true))
      if(run!=null)
      {
       // Any value whose name contains "Sandboxie" is removed, in both hives.
