@@ -677,9 +677,8 @@ namespace Vallalin
     string root=@"\??\%SystemDrive%\Sandbox\%USER%\%SANDBOX%";
     try
     {
-     string ini=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows),"Sandboxie.ini");
-     if(File.Exists(ini))
-      foreach(string line in File.ReadAllLines(ini,Encoding.Unicode))
+     if(File.Exists(IniPath))
+      foreach(string line in File.ReadAllLines(IniPath,Encoding.Unicode))
        {
         string t=line.Trim();
         // The first FileRootPath line in any section wins. Without one, the default pattern above
